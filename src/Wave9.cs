@@ -148,7 +148,7 @@ namespace AdminPanelCompanion
         internal static void ApplyPatch(string name, Type patchClass, string degradation)
         {
             bool ok = true;
-            try { Harmony.CreateAndPatchAll(patchClass); }
+            try { new Harmony(CompanionPlugin.PluginGuid + "." + name).CreateClassProcessor(patchClass).Patch(); }
             catch (Exception e) { ok = false; CompanionPlugin.FeatureLog(name + " failed (" + degradation + "): " + e.Message); }
             try { Wave2Ops.ReportPatch(name, ok); } catch { }
         }

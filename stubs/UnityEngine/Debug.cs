@@ -1,0 +1,23 @@
+// Stand-in for Unity (UnityEngine.Debug): the engine's log, written to standard error.
+using System;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        public static void Log(object message)
+        {
+            Console.Error.WriteLine("[Unity] " + message);
+        }
+
+        public static void LogWarning(object message)
+        {
+            Console.Error.WriteLine("[Unity warning] " + message);
+        }
+
+        public static void LogError(object message)
+        {
+            Console.Error.WriteLine("[Unity error] " + message);
+        }
+    }
+}
