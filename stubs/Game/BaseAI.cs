@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): creature AI. The process that owns a creature's ZDO runs its
+// Stand-in for the game: creature AI. The process that owns a creature's ZDO runs its
 // AI each fixed step (Character.FixedUpdateAll): it follows, guards its patrol point (ZDO
 // s_patrol / s_patrolPoint), picks and chases targets and hits them.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a living creature or player. Its health, maximum health and
+// Stand-in for the game: a living creature or player. Its health, maximum health and
 // level live on its ZDO ("health", "max_health", "level"); hits arrive as the routed RPC
 // "RPC_Damage" on the character's ZDO and are applied by the ZDO's owner.
 using System.Collections.Generic;

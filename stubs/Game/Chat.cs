@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): Chat. A chat line travels as the routed RPC "ChatMessage"
+// Stand-in for the game: Chat. A chat line travels as the routed RPC "ChatMessage"
 // (position, type, sender's name, text) to everybody; each process that has a Chat handles it in
 // RPC_ChatMessage and keeps it in its history.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a chest and a grave. A container keeps its inventory on its ZDO
+// Stand-in for the game: a chest and a grave. A container keeps its inventory on its ZDO
 // under "items" (the byte[] form; a base64 string form is read too), reloads it when the ZDO's
 // copy changes, marks itself open with "InUse" and, the first time it is opened, adds its default
 // items and sets "addedDefaultItems".

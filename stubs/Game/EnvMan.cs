@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): EnvMan, the day cycle. The time of day follows the world clock
+// Stand-in for the game: EnvMan, the day cycle. The time of day follows the world clock
 // (ZNet.GetTimeSeconds, else Time.time): a day lasts m_dayLengthSec seconds and starts at midnight.
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): Heightmap's biome kinds (flags, one bit each).
+// Stand-in for the game: Heightmap's biome kinds (flags, one bit each).
 using System;
 
 public class Heightmap

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a hit. It travels as the parameter of the routed RPC
+// Stand-in for the game: a hit. It travels as the parameter of the routed RPC
 // "RPC_Damage" and is written inline into the RPC's parameter package by Serialize.
 using System;
 using UnityEngine;

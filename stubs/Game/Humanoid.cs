@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a character with an inventory and equipment. What it wears is
+// Stand-in for the game: a character with an inventory and equipment. What it wears is
 // published on its ZDO as the item prefab hash per slot ("RightItem", "ChestItem", ...).
 using System.Runtime.CompilerServices;
 using UnityEngine;

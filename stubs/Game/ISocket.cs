@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ISocket, a peer's connection: its host name (the platform id,
+// Stand-in for the game: ISocket, a peer's connection: its host name (the platform id,
 // e.g. "Steam_76561198000000000") and its connection quality. HostSocket is the connection the
 // host gives each peer it adds.
 public interface ISocket

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a grid of item stacks. Save/Load use the container "items"
+// Stand-in for the game: a grid of item stacks. Save/Load use the container "items"
 // layout that the plugin's InvCodec reads (version 110: u16 count, then per item durability in
 // hundredths, grid x/y, world level, a flags byte, the optional fields, the prefab hash, custom
 // data and a trailing flags byte).

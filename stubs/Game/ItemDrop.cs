@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): an item lying in the world, and the item data that inventories
+// Stand-in for the game: an item lying in the world, and the item data that inventories
 // hold. A dropped item keeps its data on its ZDO as a byte array under "itemData".
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): MessageHud, the on-screen messages of the local player. Another
+// Stand-in for the game: MessageHud, the on-screen messages of the local player. Another
 // process shows a message here with the routed RPC "ShowMessage" (int type, string text).
 using System.Collections.Generic;
 using UnityEngine;

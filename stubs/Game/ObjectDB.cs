@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): the item, recipe and status-effect database.
+// Stand-in for the game: the item, recipe and status-effect database.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a built piece, its building cost, and the wear of a piece that
+// Stand-in for the game: a built piece, its building cost, and the wear of a piece that
 // can be damaged. The builder's player id is on the ZDO ("creator"); a damageable piece keeps its
 // health on the ZDO ("health") and takes hits as the routed RPC "RPC_Damage".
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a player character. Its player id and name are on its ZDO
+// Stand-in for the game: a player character. Its player id and name are on its ZDO
 // ("playerID", "playerName"), as are its PvP choice ("pvp") and its death ("dead").
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): RandEventSystem, the world's random events (raids). An event
+// Stand-in for the game: RandEventSystem, the world's random events (raids). An event
 // started by name runs at a point for its duration of world time.
 using System.Collections.Generic;
 using UnityEngine;

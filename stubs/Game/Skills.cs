@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a player's skills and their levels.
+// Stand-in for the game: a player's skills and their levels.
 using System.Collections.Generic;
 using UnityEngine;
 

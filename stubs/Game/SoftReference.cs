@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): a reference to an asset that is loaded on demand. Asset is
+// Stand-in for the game: a reference to an asset that is loaded on demand. Asset is
 // there only between Load and the matching Release. A GameObject asset is kept as an inactive
 // object without ZDOs (it is a prefab, not a world object).
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): status effects and the per-character list that holds them.
+// Stand-in for the game: status effects and the per-character list that holds them.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): the game's fixed string hash. Every name-to-hash step (ZDO keys,
+// Stand-in for the game: the game's fixed string hash. Every name-to-hash step (ZDO keys,
 // prefab hashes, RPC method hashes) goes through this one function, so a hash is the same in every
 // process and every run.
 public static class StringExtensionMethods

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): wards, portals, vehicles, beds and tame creatures.
+// Stand-in for the game: wards, portals, vehicles, beds and tame creatures.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): Utils, small helpers.
+// Stand-in for the game: Utils, small helpers.
 using UnityEngine;
 
 public static class Utils

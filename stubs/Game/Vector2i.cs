@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): Vector2i, a pair of ints (an inventory slot, a sector). A value
+// Stand-in for the game: Vector2i, a pair of ints (an inventory slot, a sector). A value
 // with equality, so it keys dictionaries.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): Vector2s, a pair of shorts (a zone coordinate). A value with
+// Stand-in for the game: Vector2s, a pair of shorts (a zone coordinate). A value with
 // equality, so it keys dictionaries.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): World, a save world - its name and seed.
+// Stand-in for the game: World, a save world - its name and seed.
 public class World
 {
     public string m_name;

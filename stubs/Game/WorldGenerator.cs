@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): WorldGenerator, which tells the biome at a point. This world is
+// Stand-in for the game: WorldGenerator, which tells the biome at a point. This world is
 // laid out in rings around the origin (Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands),
 // Deep North beyond z 6000, Ashlands beyond z -6000, Ocean past 10000 m; the host may lay areas of
 // its own over that (m_areas, first match wins).

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZDO, the networked data of one world object - prefab, position,
+// Stand-in for the game: ZDO, the networked data of one world object - prefab, position,
 // rotation, owner and keyed values (floats, vectors, rotations, ints, longs, strings, byte arrays).
 // A key given as a string goes through GetStableHashCode; bools are kept as ints (1 / 0).
 using System.Collections.Generic;
@@ -399,7 +399,7 @@ public class ZDO
     }
 }
 
-// Stand-in for the game (Valheim): the kinds of link one ZDO keeps to another.
+// Stand-in for the game: the kinds of link one ZDO keeps to another.
 public static class ZDOExtraData
 {
     public enum ConnectionType

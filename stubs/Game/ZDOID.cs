@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZDOID, the id of a networked object - the session that made it
+// Stand-in for the game: ZDOID, the id of a networked object - the session that made it
 // and a number. A value with equality, so it keys dictionaries.
 using System;
 using System.Globalization;

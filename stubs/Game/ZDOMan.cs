@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZDOMan, the store of every networked object (ZDO) of the world.
+// Stand-in for the game: ZDOMan, the store of every networked object (ZDO) of the world.
 // It keeps them by id, filed per sector (64 m, the same grid as zones) in a square array of lists
 // centred on the world origin (sectors beyond it in a side dictionary), and keeps the portals in a
 // list of their own. This process's session id stamps the ids of the objects it creates.

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZDOVars, the hashes of the ZDO keys the game's own code shares.
+// Stand-in for the game: ZDOVars, the hashes of the ZDO keys the game's own code shares.
 public static class ZDOVars
 {
     // A creature guarding a point: whether it patrols, and the point.

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZNet, the network session - server or client, dedicated or
+// Stand-in for the game: ZNet, the network session - server or client, dedicated or
 // listen - with its world, its peers, the admin and ban lists and the world clock. Awake sets up
 // the routed RPCs (ZRoutedRpc.instance) and the object store (ZDOMan.instance) for the session the
 // host configured before waking it. Peers are added by the host; there is no network.
@@ -212,7 +212,7 @@ public class ZNet : MonoBehaviour
     }
 }
 
-// Stand-in for the game (Valheim): a list of ids the server keeps (admins, bans).
+// Stand-in for the game: a list of ids the server keeps (admins, bans).
 public class SyncedList
 {
     private readonly List<string> m_list = new List<string>();

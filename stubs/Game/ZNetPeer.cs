@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZNetPeer, one connected peer as the server sees it (or, on a
+// Stand-in for the game: ZNetPeer, one connected peer as the server sees it (or, on a
 // client, the server): its uid, socket, player name and id, character ZDO and reference position.
 // Nothing goes over a network here: what is sent to the peer is kept in its outbox, which the host
 // reads.

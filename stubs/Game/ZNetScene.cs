@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZNetScene, the registry of networked prefabs (by name hash) and of
+// Stand-in for the game: ZNetScene, the registry of networked prefabs (by name hash) and of
 // the loaded instances of ZDOs. Prefabs live under an inactive holder object, so they never wake
 // and never hold a ZDO; Instantiate makes live copies of them.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZNetView, the component that ties a GameObject to its ZDO. On
+// Stand-in for the game: ZNetView, the component that ties a GameObject to its ZDO. On
 // Awake an object gets a new ZDO (prefab hash of its name, its position and rotation, owned by this
 // session) and is registered as that ZDO's instance in ZNetScene; a copy made by Instantiate drops
 // the original's ZDO first so that it gets its own. Routed RPCs aimed at the ZDO reach the handlers

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZPackage, the game's byte package. Values are written one after
+// Stand-in for the game: ZPackage, the game's byte package. Values are written one after
 // another and read back in the same order; strings are length-prefixed UTF-8, arrays and nested
 // packages are an int length and the bytes.
 using System;

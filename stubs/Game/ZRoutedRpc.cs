@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZRoutedRpc, RPCs routed by peer uid (and optionally aimed at a
+// Stand-in for the game: ZRoutedRpc, RPCs routed by peer uid (and optionally aimed at a
 // ZDO). Handlers are kept by method name hash. A call to this process's own uid, or to everybody,
 // is handled here; a call to another peer goes into that peer's outbox (a client sends everything
 // not its own to the server). A message from a peer arrives through RPC_RoutedRPC as from the

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZRpc, the direct connection to one peer. Routed RPCs from that
+// Stand-in for the game: ZRpc, the direct connection to one peer. Routed RPCs from that
 // peer arrive through it (ZRoutedRpc.RPC_RoutedRPC gets the ZRpc they came by).
 public class ZRpc
 {

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): ZoneSystem, the world's 64 m zones, its placed locations (ruins,
+// Stand-in for the game: ZoneSystem, the world's 64 m zones, its placed locations (ruins,
 // crypts, ...) and the global keys. A location is a prefab asset whose children carry ZNetViews;
 // placing it leaves a location proxy ZDO ("location" = the location's name hash, "seed") and a copy
 // of each child at its spot. The ground is flat at m_groundHeight.
