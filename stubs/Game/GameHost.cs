@@ -101,8 +101,9 @@ public static class GameHost
         for (int i = 0; i < n; i++) Frame(dt);
     }
 
-    // Ends the session: its objects are destroyed, the game's instances cleared and the clocks set
-    // back to 0. Registered updaters are dropped.
+    // Ends the session: its objects are destroyed, the game's instances cleared and the game clock set
+    // back to 0; the real-time clock (unscaledTime) runs on, as the engine's does for the process.
+    // Registered updaters are dropped.
     public static void Shutdown()
     {
         s_updaters.Clear();
@@ -119,7 +120,6 @@ public static class GameHost
         MessageHud.instance = null;
         WorldGenerator.Deinitialize();
         Time.time = 0f;
-        Time.unscaledTime = 0f;
         Time.deltaTime = 0f;
         Time.frameCount = 0;
     }
