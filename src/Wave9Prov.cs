@@ -44,6 +44,7 @@ namespace AdminPanelCompanion
         private static ConfigEntry<bool> _enabled;
 
         private static Dictionary<string, Grant> _ledger;
+        private static string _ledgerDir;
         private static HashSet<string> _grantTargets;   // recorded receivers, both the full and the bare id
         private static long _ledgerOldest;
         private static bool _ledgerTruncated;
@@ -90,12 +91,13 @@ namespace AdminPanelCompanion
 
         // ----------------------------------------------------------------- ledger
 
-        // The ledger is read once per session and appended to thereafter.
+        // The ledger is read once per world and appended to thereafter.
         private static void EnsureLedger()
         {
             // The ledger is assigned before the read, so a failed read leaves an empty ledger that
-            // is not retried this session.
-            if (_ledger != null) return;
+            // is not retried for this world.
+            if (_ledger != null && _ledgerDir == FeatureStore.DataDir) return;
+            _ledgerDir = FeatureStore.DataDir;
             _ledger = new Dictionary<string, Grant>(StringComparer.Ordinal);
             _grantTargets = new HashSet<string>(StringComparer.Ordinal);
             try
