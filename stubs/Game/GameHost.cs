@@ -107,6 +107,8 @@ public static class GameHost
     public static void Shutdown()
     {
         s_updaters.Clear();
+        // The characters loaded in the session (and their AI) go with it.
+        foreach (Character c in Character.GetAllCharacters()) UnityEngine.Object.Destroy(c.gameObject);
         if (s_root != null) UnityEngine.Object.Destroy(s_root);
         s_root = null;
         ZNet.instance = null;
