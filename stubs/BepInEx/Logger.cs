@@ -6,7 +6,7 @@ namespace BepInEx.Logging
 {
     public static class Logger
     {
-        // (level, text): level is Info, Warning, Error or Debug; text is "[source] message".
+        // (level, text): level is Info; text is "[source] message".
         public static event Action<string, string> LineLogged;
 
         internal static void Write(string level, string source, object data)

@@ -14,20 +14,5 @@ namespace BepInEx.Logging
         {
             Logger.Write("Info", SourceName, data);
         }
-
-        public void LogWarning(object data)
-        {
-            Logger.Write("Warning", SourceName, data);
-        }
-
-        public void LogError(object data)
-        {
-            Logger.Write("Error", SourceName, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Logger.Write("Debug", SourceName, data);
-        }
     }
 }

@@ -103,11 +103,6 @@ public class MonsterAI : BaseAI
         return m_targetCreature;
     }
 
-    public StaticTarget GetStaticTarget()
-    {
-        return m_targetStatic;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override bool UpdateAI(float dt)
     {

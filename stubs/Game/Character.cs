@@ -16,7 +16,6 @@ public class Character : MonoBehaviour
 
     private static readonly List<Character> s_characters = new List<Character>();
 
-    public string m_name = "";
     // Health at level 1; each level adds this much again.
     public float m_health = 10f;
     public float m_runSpeed = 7f;
@@ -31,7 +30,7 @@ public class Character : MonoBehaviour
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_seman = new SEMan(this, m_nview);
+        m_seman = new SEMan(this);
         s_characters.Add(this);
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo == null) return;

@@ -47,13 +47,6 @@ public class Chat : MonoBehaviour
         rpc.Register<Vector3, int, string, string>(ChatMessageRpc, RPC_ChatMessage);
     }
 
-    // Says something to everybody.
-    public void SendText(Type type, string name, string text)
-    {
-        if (ZRoutedRpc.instance == null) return;
-        ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, ChatMessageRpc, Vector3.zero, (int)type, name ?? "", text ?? "");
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_ChatMessage(long sender, Vector3 position, int type, string name, string text)
     {

@@ -146,11 +146,4 @@ public class TombStone : MonoBehaviour
         zdo.Set(KeyOwnerName, ownerName ?? "");
         zdo.Set(KeyOwner, ownerUID);
     }
-
-    public string GetOwnerName()
-    {
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        return zdo != null ? zdo.GetString(KeyOwnerName, "") : "";
-    }
-
 }

@@ -84,7 +84,6 @@ public static class GameHost
     // of the characters and their AI (Character.FixedUpdateAll).
     public static void Frame(float dt)
     {
-        Time.deltaTime = dt;
         Time.time += dt;
         Time.unscaledTime += dt;
         Time.frameCount++;
@@ -122,7 +121,6 @@ public static class GameHost
         MessageHud.instance = null;
         WorldGenerator.Deinitialize();
         Time.time = 0f;
-        Time.deltaTime = 0f;
         Time.frameCount = 0;
     }
 }

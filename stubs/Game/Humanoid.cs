@@ -1,5 +1,5 @@
-// Stand-in for the game: a character with an inventory and equipment. What it wears is
-// published on its ZDO as the item prefab hash per slot ("RightItem", "ChestItem", ...).
+// Stand-in for the game: a character with an inventory and equipment. Taking an item off
+// clears its slot on the ZDO ("RightItem", "ChestItem", ...).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -35,21 +35,6 @@ public class Humanoid : Character
             case ItemDrop.SharedData.ItemType.Trinket: return "TrinketItem";
             default: return "RightItem";
         }
-    }
-
-    // Wears an item of this inventory in its slot, taking off what was there.
-    public bool EquipItem(ItemDrop.ItemData item)
-    {
-        if (item == null || !item.IsEquipable() || !m_inventory.ContainsItem(item)) return false;
-        string slot = SlotKey(item);
-        foreach (ItemDrop.ItemData other in m_inventory.GetAllItems())
-            if (other != item && other.m_equipped && SlotKey(other) == slot) other.m_equipped = false;
-        item.m_equipped = true;
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo != null)
-            zdo.Set(slot.GetStableHashCode(), item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0);
-        m_inventory.Changed();
-        return true;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)

@@ -5,8 +5,6 @@ public interface ISocket
 {
     string GetHostName();
 
-    bool IsConnected();
-
     void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec);
 }
 
@@ -15,7 +13,6 @@ public class HostSocket : ISocket
     private readonly string m_hostName;
     // Round trip in milliseconds, as the host sets it.
     public int m_ping = 50;
-    public bool m_connected = true;
 
     public HostSocket(string hostName)
     {
@@ -25,11 +22,6 @@ public class HostSocket : ISocket
     public string GetHostName()
     {
         return m_hostName;
-    }
-
-    public bool IsConnected()
-    {
-        return m_connected;
     }
 
     public void GetConnectionQuality(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)

@@ -10,7 +10,6 @@ public class Inventory
 {
     private const int Version = 110;
 
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -19,7 +18,6 @@ public class Inventory
 
     public Inventory(string name, int w, int h)
     {
-        m_name = name ?? "";
         m_width = w;
         m_height = h;
     }

@@ -12,12 +12,8 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None,
             Material,
-            Consumable,
             OneHandedWeapon,
-            TwoHandedWeapon,
-            Bow,
             Shield,
             Helmet,
             Chest,
@@ -25,7 +21,6 @@ public class ItemDrop : MonoBehaviour
             Shoulder,
             Utility,
             Trinket,
-            Tool,
         }
 
         public string m_name = "";
@@ -56,19 +51,6 @@ public class ItemDrop : MonoBehaviour
             ItemData copy = (ItemData)MemberwiseClone();
             copy.m_customData = m_customData != null ? new Dictionary<string, string>(m_customData) : new Dictionary<string, string>();
             return copy;
-        }
-
-        public bool IsEquipable()
-        {
-            switch (m_shared.m_itemType)
-            {
-                case SharedData.ItemType.None:
-                case SharedData.ItemType.Material:
-                case SharedData.ItemType.Consumable:
-                    return false;
-                default:
-                    return true;
-            }
         }
     }
 

@@ -78,6 +78,5 @@ public class ObjectDB : MonoBehaviour
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

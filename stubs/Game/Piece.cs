@@ -1,4 +1,4 @@
-// Stand-in for the game: a built piece, its building cost, and the wear of a piece that
+// Stand-in for the game: a built piece, a cost entry of a recipe, and the wear of a piece that
 // can be damaged. The builder's player id is on the ZDO ("creator"); a damageable piece keeps its
 // health on the ZDO ("health") and takes hits as the routed RPC "RPC_Damage".
 using System.Runtime.CompilerServices;
@@ -11,11 +11,7 @@ public class Piece : MonoBehaviour
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1;
     }
-
-    public string m_name = "";
-    public Requirement[] m_resources = new Requirement[0];
 
     private ZNetView m_nview;
 
@@ -28,12 +24,6 @@ public class Piece : MonoBehaviour
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo != null) zdo.Set(KeyCreator, uid);
-    }
-
-    public long GetCreator()
-    {
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        return zdo != null ? zdo.GetLong(KeyCreator, 0L) : 0L;
     }
 }
 

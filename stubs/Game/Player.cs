@@ -157,16 +157,6 @@ public class Player : Humanoid
         m_seman.RemoveAllStatusEffects();
     }
 
-    // Back to life at a point with full health.
-    public void Respawn(Vector3 pos)
-    {
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo == null) return;
-        zdo.Set(KeyDead, false);
-        zdo.Set(KeyHealth, GetMaxHealth());
-        SetPosition(pos);
-    }
-
     // Leaves a grave holding everything the player carried; nothing when the inventory is empty
     // or no grave prefab is set.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -28,7 +28,6 @@ public class RandEventSystem : MonoBehaviour
             if (ev == null || ev.m_name != name) continue;
             RandomEvent run = ev.Clone();
             run.m_pos = pos;
-            run.m_time = 0f;
             run.m_startedAt = Time.time;
             m_activeEvent = run;
             return;
@@ -42,11 +41,6 @@ public class RandEventSystem : MonoBehaviour
             m_activeEvent = null;
         return m_activeEvent;
     }
-
-    public void ResetRandomEvent()
-    {
-        m_activeEvent = null;
-    }
 }
 
 public class RandomEvent
@@ -55,7 +49,6 @@ public class RandomEvent
     public bool m_enabled = true;
     public float m_duration = 60f;
     public Vector3 m_pos;
-    public float m_time;
     internal float m_startedAt;
 
     public RandomEvent Clone()

@@ -34,11 +34,6 @@ public class Skills : MonoBehaviour
     {
         public SkillDef m_info;
         public float m_level;
-
-        public Skill(SkillDef info)
-        {
-            m_info = info;
-        }
     }
 
     private Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
@@ -47,17 +42,6 @@ public class Skills : MonoBehaviour
     {
         // A copied prefab must not share the original's levels.
         m_skillData = new Dictionary<SkillType, Skill>();
-    }
-
-    public Skill GetSkill(SkillType type)
-    {
-        Skill s;
-        if (!m_skillData.TryGetValue(type, out s))
-        {
-            s = new Skill(new SkillDef { m_skill = type });
-            m_skillData[type] = s;
-        }
-        return s;
     }
 
     public List<Skill> GetSkillList()

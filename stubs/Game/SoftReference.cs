@@ -15,16 +15,6 @@ public class SoftReference<T> where T : Object
         if (go != null) ZNetScene.MakeAsset(go);
     }
 
-    public bool IsValid
-    {
-        get { return m_asset != null; }
-    }
-
-    public bool IsLoaded
-    {
-        get { return m_loads > 0; }
-    }
-
     public T Asset
     {
         get { return m_loads > 0 ? m_asset : null; }

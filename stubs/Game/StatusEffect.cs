@@ -11,7 +11,6 @@ public class StatusEffect : ScriptableObject
     // Time to live in seconds; 0 = until removed.
     public float m_ttl;
 
-    protected Character m_character;
     protected float m_time;
     private int m_nameHash;
 
@@ -26,13 +25,7 @@ public class StatusEffect : ScriptableObject
     {
         StatusEffect copy = (StatusEffect)MemberwiseClone();
         copy.m_time = 0f;
-        copy.m_character = null;
         return copy;
-    }
-
-    public virtual void Setup(Character character)
-    {
-        m_character = character;
     }
 
     public virtual void UpdateStatusEffect(float dt)
@@ -93,18 +86,11 @@ public class SE_Stats : StatusEffect
 public class SEMan
 {
     protected Character m_character;
-    protected ZNetView m_nview;
     protected readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    public SEMan(Character character, ZNetView nview)
+    public SEMan(Character character)
     {
         m_character = character;
-        m_nview = nview;
-    }
-
-    public List<StatusEffect> GetStatusEffects()
-    {
-        return m_statusEffects;
     }
 
     public StatusEffect GetStatusEffect(int nameHash)
@@ -146,7 +132,6 @@ public class SEMan
             return have;
         }
         StatusEffect se = statusEffect.Clone();
-        se.Setup(m_character);
         m_statusEffects.Add(se);
         return se;
     }

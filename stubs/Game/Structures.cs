@@ -8,7 +8,6 @@ public class PrivateArea : MonoBehaviour
     private static readonly int KeyEnabled = "enabled".GetStableHashCode();
     private static readonly int KeyCreatorName = "creatorName".GetStableHashCode();
 
-    public string m_name = "Ward";
     public float m_radius = 32f;
 
     private ZNetView m_nview;
@@ -24,12 +23,6 @@ public class PrivateArea : MonoBehaviour
         if (zdo != null) zdo.Set(KeyCreatorName, name ?? "");
     }
 
-    public bool IsEnabled()
-    {
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        return zdo != null && zdo.GetBool(KeyEnabled, false);
-    }
-
     public void SetEnabled(bool enabled)
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
@@ -37,28 +30,14 @@ public class PrivateArea : MonoBehaviour
     }
 }
 
-// A portal: its tag on the ZDO ("tag"); it sends a player to the portal its ZDO is connected to.
+// A portal: it sends a player to the portal its ZDO is connected to.
 public class TeleportWorld : MonoBehaviour
 {
-    private static readonly int KeyTag = "tag".GetStableHashCode();
-
     private ZNetView m_nview;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-    }
-
-    public string GetText()
-    {
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        return zdo != null ? zdo.GetString(KeyTag, "") : "";
-    }
-
-    public void SetText(string text)
-    {
-        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo != null) zdo.Set(KeyTag, text ?? "");
     }
 
     public ZDO GetTarget()

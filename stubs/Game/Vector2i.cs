@@ -37,9 +37,4 @@ public struct Vector2i : IEquatable<Vector2i>
     {
         return !a.Equals(b);
     }
-
-    public override string ToString()
-    {
-        return "(" + x + ", " + y + ")";
-    }
 }

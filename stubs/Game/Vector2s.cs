@@ -27,19 +27,4 @@ public struct Vector2s : IEquatable<Vector2s>
     {
         return (x << 16) ^ (ushort)y;
     }
-
-    public static bool operator ==(Vector2s a, Vector2s b)
-    {
-        return a.Equals(b);
-    }
-
-    public static bool operator !=(Vector2s a, Vector2s b)
-    {
-        return !a.Equals(b);
-    }
-
-    public override string ToString()
-    {
-        return "(" + x + ", " + y + ")";
-    }
 }

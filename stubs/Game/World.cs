@@ -4,13 +4,11 @@ public class World
     public string m_name;
     public string m_seedName;
     public int m_seed;
-    public long m_uid;
 
     public World(string name, string seedName)
     {
         m_name = name;
         m_seedName = seedName ?? "";
         m_seed = m_seedName.GetStableHashCode();
-        m_uid = m_seed;
     }
 }

@@ -39,12 +39,6 @@ public class WorldGenerator
         return m_world != null ? m_world.m_seed : 0;
     }
 
-    // Host side: an area of one biome.
-    public void AddArea(Vector3 center, float radius, Heightmap.Biome biome)
-    {
-        m_areas.Add(new Area { m_center = center, m_radius = radius, m_biome = biome });
-    }
-
     public Heightmap.Biome GetBiome(Vector3 point)
     {
         return GetBiome(point.x, point.z);

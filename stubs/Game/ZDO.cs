@@ -21,7 +21,6 @@ public class ZDO
     private Quaternion m_rotation = Quaternion.identity;
     private long m_owner;
     private bool m_valid = true;
-    private uint m_dataRevision;
 
     private Dictionary<int, float> m_floats;
     private Dictionary<int, Vector3> m_vec3;
@@ -40,10 +39,6 @@ public class ZDO
     public bool Distant { get; set; }
     public ObjectType Type { get; set; }
 
-    public ZDO()
-    {
-    }
-
     internal ZDO(ZDOID id, Vector3 position)
     {
         m_uid = id;
@@ -60,17 +55,6 @@ public class ZDO
         m_valid = false;
     }
 
-    // Counts every change of the object's data; host code can tell whether something was written.
-    public uint DataRevision
-    {
-        get { return m_dataRevision; }
-    }
-
-    private void Changed()
-    {
-        m_dataRevision++;
-    }
-
     // ---- identity, place, owner ----
 
     public int GetPrefab()
@@ -82,7 +66,6 @@ public class ZDO
     {
         if (m_prefab == prefab) return;
         m_prefab = prefab;
-        Changed();
         if (ZDOMan.instance != null) ZDOMan.instance.OnPrefabChanged(this);
     }
 
@@ -95,7 +78,6 @@ public class ZDO
     {
         if (m_position == pos) return;
         m_position = pos;
-        Changed();
         if (ZDOMan.instance != null) ZDOMan.instance.OnPositionChanged(this);
     }
 
@@ -106,9 +88,7 @@ public class ZDO
 
     public void SetRotation(Quaternion rot)
     {
-        if (m_rotation == rot) return;
         m_rotation = rot;
-        Changed();
     }
 
     // The sector (64 m zone) this object stands in.
@@ -125,14 +105,7 @@ public class ZDO
 
     public void SetOwner(long uid)
     {
-        if (m_owner == uid) return;
         m_owner = uid;
-        Changed();
-    }
-
-    public bool HasOwner()
-    {
-        return m_owner != 0L;
     }
 
     // Owned by this process (its session id).
@@ -155,7 +128,6 @@ public class ZDO
         if (m_connections == null) m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
         if (target.IsNone()) m_connections.Remove(type);
         else m_connections[type] = target;
-        Changed();
         if (ZDOMan.instance != null) ZDOMan.instance.OnPrefabChanged(this);
     }
 
@@ -178,31 +150,10 @@ public class ZDO
         return m_vec3 != null && m_vec3.TryGetValue(hash, out v) ? v : defaultValue;
     }
 
-    public Vector3 GetVec3(string name, Vector3 defaultValue)
-    {
-        return GetVec3(name.GetStableHashCode(), defaultValue);
-    }
-
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue)
-    {
-        Quaternion v;
-        return m_quats != null && m_quats.TryGetValue(hash, out v) ? v : defaultValue;
-    }
-
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue)
-    {
-        return GetQuaternion(name.GetStableHashCode(), defaultValue);
-    }
-
     public int GetInt(int hash, int defaultValue = 0)
     {
         int v;
         return m_ints != null && m_ints.TryGetValue(hash, out v) ? v : defaultValue;
-    }
-
-    public int GetInt(string name, int defaultValue = 0)
-    {
-        return GetInt(name.GetStableHashCode(), defaultValue);
     }
 
     public bool GetBool(int hash, bool defaultValue = false)
@@ -233,11 +184,6 @@ public class ZDO
         return m_strings != null && m_strings.TryGetValue(hash, out v) ? v : defaultValue;
     }
 
-    public string GetString(string name, string defaultValue = "")
-    {
-        return GetString(name.GetStableHashCode(), defaultValue);
-    }
-
     public byte[] GetByteArray(int hash, byte[] defaultValue = null)
     {
         byte[] v;
@@ -251,33 +197,30 @@ public class ZDO
 
     // ---- keyed values: write ----
 
-    private static bool Put<T>(ref Dictionary<int, T> map, int hash, T value)
+    private static void Put<T>(ref Dictionary<int, T> map, int hash, T value)
     {
         if (map == null) map = new Dictionary<int, T>();
-        T old;
-        if (map.TryGetValue(hash, out old) && EqualityComparer<T>.Default.Equals(old, value)) return false;
         map[hash] = value;
-        return true;
     }
 
     public void Set(int hash, float value)
     {
-        if (Put(ref m_floats, hash, value)) Changed();
+        Put(ref m_floats, hash, value);
     }
 
     public void Set(int hash, Vector3 value)
     {
-        if (Put(ref m_vec3, hash, value)) Changed();
+        Put(ref m_vec3, hash, value);
     }
 
     public void Set(int hash, Quaternion value)
     {
-        if (Put(ref m_quats, hash, value)) Changed();
+        Put(ref m_quats, hash, value);
     }
 
     public void Set(int hash, int value)
     {
-        if (Put(ref m_ints, hash, value)) Changed();
+        Put(ref m_ints, hash, value);
     }
 
     // okForNotOwner: the write is allowed on an object this process does not own (no owner rule
@@ -294,24 +237,21 @@ public class ZDO
 
     public void Set(int hash, long value)
     {
-        if (Put(ref m_longs, hash, value)) Changed();
+        Put(ref m_longs, hash, value);
     }
 
     public void Set(int hash, string value)
     {
-        if (Put(ref m_strings, hash, value ?? "")) Changed();
+        Put(ref m_strings, hash, value ?? "");
     }
 
     public void Set(int hash, byte[] value)
     {
         if (m_byteArrays == null) m_byteArrays = new Dictionary<int, byte[]>();
         m_byteArrays[hash] = value;
-        Changed();
     }
 
     public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, Vector3 value) { Set(name.GetStableHashCode(), value); }
-    public void Set(string name, Quaternion value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, int value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
     public void Set(string name, long value) { Set(name.GetStableHashCode(), value); }
@@ -321,14 +261,6 @@ public class ZDO
     public bool RemoveString(int hash)
     {
         if (m_strings == null || !m_strings.Remove(hash)) return false;
-        Changed();
-        return true;
-    }
-
-    public bool RemoveInt(int hash)
-    {
-        if (m_ints == null || !m_ints.Remove(hash)) return false;
-        Changed();
         return true;
     }
 
@@ -392,11 +324,6 @@ public class ZDO
             foreach (KeyValuePair<int, byte[]> kv in m_byteArrays) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         }
     }
-
-    public override string ToString()
-    {
-        return "ZDO " + m_uid + " prefab " + m_prefab + " at " + m_position;
-    }
 }
 
 // Stand-in for the game: the kinds of link one ZDO keeps to another.
@@ -404,7 +331,6 @@ public static class ZDOExtraData
 {
     public enum ConnectionType
     {
-        None = 0,
         Portal = 1
     }
 }

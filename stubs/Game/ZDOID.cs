@@ -1,7 +1,6 @@
 // Stand-in for the game: ZDOID, the id of a networked object - the session that made it
 // and a number. A value with equality, so it keys dictionaries.
 using System;
-using System.Globalization;
 
 public struct ZDOID : IEquatable<ZDOID>
 {
@@ -44,10 +43,5 @@ public struct ZDOID : IEquatable<ZDOID>
     public static bool operator !=(ZDOID a, ZDOID b)
     {
         return !a.Equals(b);
-    }
-
-    public override string ToString()
-    {
-        return UserID.ToString(CultureInfo.InvariantCulture) + ":" + ID.ToString(CultureInfo.InvariantCulture);
     }
 }

@@ -89,11 +89,6 @@ public class ZNet : MonoBehaviour
         return m_uid;
     }
 
-    public World GetWorld()
-    {
-        return m_world;
-    }
-
     public string GetWorldName()
     {
         return m_world != null ? m_world.m_name : null;
@@ -110,28 +105,9 @@ public class ZNet : MonoBehaviour
         return m_peers;
     }
 
-    public List<ZNetPeer> GetConnectedPeers()
-    {
-        List<ZNetPeer> list = new List<ZNetPeer>();
-        foreach (ZNetPeer p in m_peers) if (p.IsReady()) list.Add(p);
-        return list;
-    }
-
     public ZNetPeer GetPeer(long uid)
     {
         foreach (ZNetPeer p in m_peers) if (p.m_uid == uid) return p;
-        return null;
-    }
-
-    public ZNetPeer GetPeerByHostName(string hostName)
-    {
-        foreach (ZNetPeer p in m_peers) if (p.m_socket != null && p.m_socket.GetHostName() == hostName) return p;
-        return null;
-    }
-
-    public ZNetPeer GetPeerByPlayerName(string name)
-    {
-        foreach (ZNetPeer p in m_peers) if (p.IsReady() && p.m_playerName == name) return p;
         return null;
     }
 
@@ -147,11 +123,6 @@ public class ZNet : MonoBehaviour
     public void Unban(string user)
     {
         m_bannedList.Remove(user);
-    }
-
-    public void Ban(string user)
-    {
-        m_bannedList.Add(user);
     }
 
     // ---- host side: peers ----
@@ -187,20 +158,6 @@ public class ZNet : MonoBehaviour
         return peer;
     }
 
-    // A peer disconnects; its character leaves the world with it.
-    public void RemovePeer(long uid)
-    {
-        ZNetPeer peer = GetPeer(uid);
-        if (peer == null) return;
-        m_peers.Remove(peer);
-        peer.m_ready = false;
-        if (m_zdoMan != null && !peer.m_characterID.IsNone())
-        {
-            ZDO character = m_zdoMan.GetZDO(peer.m_characterID);
-            if (character != null) m_zdoMan.DestroyZDO(character);
-        }
-    }
-
     // Moves a peer (its character ZDO and reference position).
     public void MovePeer(long uid, Vector3 pos)
     {
@@ -230,15 +187,5 @@ public class SyncedList
     public void Remove(string s)
     {
         m_list.Remove(s);
-    }
-
-    public List<string> GetList()
-    {
-        return new List<string>(m_list);
-    }
-
-    public int Count()
-    {
-        return m_list.Count;
     }
 }

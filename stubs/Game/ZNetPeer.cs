@@ -15,7 +15,6 @@ public class ZNetPeer
     public string m_playerName = "";
     public long m_playerID;
     public ZDOID m_characterID = ZDOID.None;
-    public bool m_ready = true;
 
     // Everything sent to this peer, oldest first (host side).
     public readonly List<RoutedMessage> m_outbox = new List<RoutedMessage>();
@@ -24,13 +23,13 @@ public class ZNetPeer
     {
         m_socket = socket;
         m_server = server;
-        m_rpc = new ZRpc(socket);
+        m_rpc = new ZRpc();
         m_rpc.m_peer = this;
     }
 
     public bool IsReady()
     {
-        return m_ready && m_uid != 0L;
+        return m_uid != 0L;
     }
 
     // Sends a routed RPC to this peer: it lands in the outbox.
@@ -43,9 +42,6 @@ public class ZNetPeer
     public sealed class RoutedMessage
     {
         public readonly string Method;
-        public readonly int MethodHash;
-        public readonly long Sender;
-        public readonly long Target;
         public readonly ZDOID TargetZDO;
         // The whole message as it went on the wire (RoutedRPCData.Serialize).
         public readonly byte[] Bytes;
@@ -53,10 +49,7 @@ public class ZNetPeer
 
         public RoutedMessage(ZRoutedRpc.RoutedRPCData data)
         {
-            MethodHash = data.m_methodHash;
             Method = ZRoutedRpc.GetMethodName(data.m_methodHash);
-            Sender = data.m_senderPeerID;
-            Target = data.m_targetPeerID;
             TargetZDO = data.m_targetZDO;
             m_parameters = data.m_parameters.GetArray();
             ZPackage wire = new ZPackage();
@@ -96,11 +89,6 @@ public class ZNetPeer
                 return true;
             }
             catch (System.Exception) { return false; }
-        }
-
-        public override string ToString()
-        {
-            return Method + " (" + Size + " bytes)";
         }
     }
 }

@@ -89,11 +89,6 @@ public class ZNetScene : MonoBehaviour
         return view;
     }
 
-    public ZNetView FindInstance(ZDOID id)
-    {
-        return ZDOMan.instance != null ? FindInstance(ZDOMan.instance.GetZDO(id)) : null;
-    }
-
     // Whether a point lies in the area loaded around a reference position (the zones within
     // ZoneSystem's active area of the reference's zone).
     public static bool InActiveArea(Vector3 point, Vector3 refPoint)
@@ -122,13 +117,5 @@ public class ZNetScene : MonoBehaviour
         if (!m_instances.TryGetValue(zdo, out view)) return;
         m_instances.Remove(zdo);
         if (view != null) UnityEngine.Object.Destroy(view.gameObject);
-    }
-
-    // Every loaded object (host side).
-    public List<ZNetView> GetInstances()
-    {
-        List<ZNetView> list = new List<ZNetView>();
-        foreach (ZNetView v in m_instances.Values) if (v != null) list.Add(v);
-        return list;
     }
 }

@@ -73,11 +73,6 @@ public class ZNetView : MonoBehaviour
         return m_zdo != null && m_zdo.IsOwner();
     }
 
-    public bool HasOwner()
-    {
-        return m_zdo != null && m_zdo.HasOwner();
-    }
-
     public void ClaimOwnership()
     {
         if (m_zdo != null && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
@@ -94,11 +89,6 @@ public class ZNetView : MonoBehaviour
 
     // ---- routed RPCs on this object ----
 
-    public void Register(string name, Action<long> f)
-    {
-        Add(name, new ZRoutedRpc.RoutedMethod(f));
-    }
-
     public void Register<T>(string name, Action<long, T> f)
     {
         Add(name, new ZRoutedRpc.RoutedMethod<T>(f));
@@ -114,34 +104,10 @@ public class ZNetView : MonoBehaviour
         Add(name, new ZRoutedRpc.RoutedMethod<T, U, V>(f));
     }
 
-    public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f)
-    {
-        Add(name, new ZRoutedRpc.RoutedMethod<T, U, V, W>(f));
-    }
-
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
-    }
-
     private void Add(string name, ZRoutedRpc.RoutedMethodBase m)
     {
         ZRoutedRpc.NoteMethodName(name);
         m_functions[name.GetStableHashCode()] = m;
-    }
-
-    // Sends the RPC to this object on the given peer (ZRoutedRpc.Everybody for all).
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (m_zdo == null || ZRoutedRpc.instance == null) return;
-        ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
-    }
-
-    // Sends the RPC to this object on its owner.
-    public void InvokeRPC(string method, params object[] parameters)
-    {
-        if (m_zdo == null || ZRoutedRpc.instance == null) return;
-        ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
     }
 
     internal bool HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)

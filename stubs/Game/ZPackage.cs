@@ -49,17 +49,6 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64()
-    {
-        return Convert.ToBase64String(GetArray());
-    }
-
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
-    }
-
     public int GetPos()
     {
         return (int)m_stream.Position;
@@ -74,11 +63,8 @@ public class ZPackage
     // ---- writing ----
 
     public void Write(int data) { m_writer.Write(data); }
-    public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
-    public void Write(ulong data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
-    public void Write(double data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
     public void Write(byte data) { m_writer.Write(data); }
     public void Write(short data) { m_writer.Write(data); }
@@ -117,18 +103,6 @@ public class ZPackage
         m_writer.Write(q.w);
     }
 
-    public void Write(Vector2i v)
-    {
-        m_writer.Write(v.x);
-        m_writer.Write(v.y);
-    }
-
-    public void Write(Vector2s v)
-    {
-        m_writer.Write(v.x);
-        m_writer.Write(v.y);
-    }
-
     public void Write(ZDOID id)
     {
         m_writer.Write(id.UserID);
@@ -162,11 +136,8 @@ public class ZPackage
     // ---- reading ----
 
     public int ReadInt() { return m_reader.ReadInt32(); }
-    public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
-    public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public byte ReadByte() { return m_reader.ReadByte(); }
     public short ReadShort() { return m_reader.ReadInt16(); }

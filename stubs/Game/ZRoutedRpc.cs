@@ -84,24 +84,9 @@ public class ZRoutedRpc
         Add(name, new RoutedMethod<T, U>(f));
     }
 
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-    {
-        Add(name, new RoutedMethod<T, U, V>(f));
-    }
-
     public void Register<T, U, V, W>(string name, Action<long, T, U, V, W> f)
     {
         Add(name, new RoutedMethod<T, U, V, W>(f));
-    }
-
-    public void Register<T, U, V, W, X>(string name, Action<long, T, U, V, W, X> f)
-    {
-        Add(name, new RoutedMethod<T, U, V, W, X>(f));
-    }
-
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
     }
 
     // Host side: whether a handler of that name is registered here.
@@ -293,21 +278,6 @@ public class ZRoutedRpc
             m_action(sender, a, b, c, d);
         }
     }
-
-    public sealed class RoutedMethod<T, U, V, W, X> : RoutedMethodBase
-    {
-        private readonly Action<long, T, U, V, W, X> m_action;
-        public RoutedMethod(Action<long, T, U, V, W, X> action) { m_action = action; }
-        public override void Invoke(long sender, ZPackage pkg)
-        {
-            T a = RpcParams.Read<T>(pkg);
-            U b = RpcParams.Read<U>(pkg);
-            V c = RpcParams.Read<V>(pkg);
-            W d = RpcParams.Read<W>(pkg);
-            X e = RpcParams.Read<X>(pkg);
-            m_action(sender, a, b, c, d, e);
-        }
-    }
 }
 
 // How RPC parameters travel: each one written in turn into the parameter package by its type. A
@@ -324,17 +294,13 @@ public static class RpcParams
     {
         if (p == null) pkg.Write("");
         else if (p is int) pkg.Write((int)p);
-        else if (p is uint) pkg.Write((uint)p);
         else if (p is long) pkg.Write((long)p);
         else if (p is float) pkg.Write((float)p);
-        else if (p is double) pkg.Write((double)p);
         else if (p is bool) pkg.Write((bool)p);
         else if (p is string) pkg.Write((string)p);
-        else if (p is byte[]) pkg.Write((byte[])p);
         else if (p is ZPackage) pkg.Write((ZPackage)p);
         else if (p is Vector3) pkg.Write((Vector3)p);
         else if (p is Quaternion) pkg.Write((Quaternion)p);
-        else if (p is Vector2i) pkg.Write((Vector2i)p);
         else if (p is ZDOID) pkg.Write((ZDOID)p);
         else if (p is HitData)
         {
@@ -352,17 +318,13 @@ public static class RpcParams
     public static object Read(Type t, ZPackage pkg)
     {
         if (t == typeof(int)) return pkg.ReadInt();
-        if (t == typeof(uint)) return pkg.ReadUInt();
         if (t == typeof(long)) return pkg.ReadLong();
         if (t == typeof(float)) return pkg.ReadSingle();
-        if (t == typeof(double)) return pkg.ReadDouble();
         if (t == typeof(bool)) return pkg.ReadBool();
         if (t == typeof(string)) return pkg.ReadString();
-        if (t == typeof(byte[])) return pkg.ReadByteArray();
         if (t == typeof(ZPackage)) return pkg.ReadPackage();
         if (t == typeof(Vector3)) return pkg.ReadVector3();
         if (t == typeof(Quaternion)) return pkg.ReadQuaternion();
-        if (t == typeof(Vector2i)) return pkg.ReadVector2i();
         if (t == typeof(ZDOID)) return pkg.ReadZDOID();
         if (t == typeof(HitData))
         {

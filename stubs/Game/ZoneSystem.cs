@@ -14,13 +14,11 @@ public class ZoneSystem : MonoBehaviour
     public enum SpawnMode
     {
         Full,
-        Client,
         Ghost
     }
 
     public class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_prefabName = "";
         public SoftReference<GameObject> m_prefab;
         public float m_exteriorRadius = 10f;
@@ -66,7 +64,6 @@ public class ZoneSystem : MonoBehaviour
     internal void RegisterRpcs(ZRoutedRpc rpc)
     {
         rpc.Register<string>("SetGlobalKey", RPC_SetGlobalKey);
-        rpc.Register<string>("RemoveGlobalKey", RPC_RemoveGlobalKey);
     }
 
     // ---- zones ----
@@ -96,11 +93,6 @@ public class ZoneSystem : MonoBehaviour
         return name != null && m_globalKeys.Contains(name);
     }
 
-    public List<string> GetGlobalKeys()
-    {
-        return new List<string>(m_globalKeys);
-    }
-
     // Asks the server to set a key (handled at once on the server itself).
     public void SetGlobalKey(string name)
     {
@@ -108,22 +100,11 @@ public class ZoneSystem : MonoBehaviour
         else RPC_SetGlobalKey(ZDOMan.GetSessionID(), name);
     }
 
-    public void RemoveGlobalKey(string name)
-    {
-        if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC("RemoveGlobalKey", name);
-        else RPC_RemoveGlobalKey(ZDOMan.GetSessionID(), name);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_SetGlobalKey(long sender, string name)
     {
         if (string.IsNullOrEmpty(name)) return;
         m_globalKeys.Add(name);
-    }
-
-    private void RPC_RemoveGlobalKey(long sender, string name)
-    {
-        if (name != null) m_globalKeys.Remove(name);
     }
 
     // ---- locations ----

@@ -1,5 +1,4 @@
 // Stand-in for Unity (UnityEngine.Component): a part of a GameObject.
-using System;
 
 namespace UnityEngine
 {
@@ -47,31 +46,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return !ReferenceEquals(_gameObject, null) ? _gameObject.GetComponent<T>() : default(T);
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return !ReferenceEquals(_gameObject, null) ? _gameObject.GetComponent(type) : null;
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            return !ReferenceEquals(_gameObject, null) ? _gameObject.GetComponentInChildren<T>() : default(T);
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return !ReferenceEquals(_gameObject, null) ? _gameObject.GetComponentInChildren<T>(includeInactive) : default(T);
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return !ReferenceEquals(_gameObject, null) ? _gameObject.GetComponentsInChildren<T>() : new T[0];
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            return !ReferenceEquals(_gameObject, null) ? _gameObject.GetComponentsInChildren<T>(includeInactive) : new T[0];
         }
     }
 }

@@ -5,16 +5,6 @@ namespace UnityEngine
 {
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            Console.Error.WriteLine("[Unity] " + message);
-        }
-
-        public static void LogWarning(object message)
-        {
-            Console.Error.WriteLine("[Unity warning] " + message);
-        }
-
         public static void LogError(object message)
         {
             Console.Error.WriteLine("[Unity error] " + message);

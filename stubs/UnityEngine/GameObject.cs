@@ -10,10 +10,6 @@ namespace UnityEngine
         private readonly Transform _transform;
         private bool _active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -108,44 +104,23 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            List<T> all = new List<T>();
-            Collect(all, includeInactive, true);
-            return all.Count > 0 ? all[0] : default(T);
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> all = new List<T>();
-            Collect(all, includeInactive, false);
+            Collect(all, includeInactive);
             return all.ToArray();
         }
 
-        private void Collect<T>(List<T> into, bool includeInactive, bool firstOnly)
+        private void Collect<T>(List<T> into, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in _components)
             {
                 if (c._destroyed || !(c is T)) continue;
                 into.Add((T)(object)c);
-                if (firstOnly) return;
             }
             for (int i = 0; i < _transform.childCount; i++)
-            {
-                _transform.GetChild(i).gameObject.Collect(into, includeInactive, firstOnly);
-                if (firstOnly && into.Count > 0) return;
-            }
+                _transform.GetChild(i).gameObject.Collect(into, includeInactive);
         }
 
         // Destroys the object, its components and its children, and takes it out of its parent.

@@ -32,11 +32,6 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public static implicit operator bool(Object o)
-        {
-            return !ReferenceEquals(o, null) && !o._destroyed;
-        }
-
         public override bool Equals(object other)
         {
             if (other == null) return this == null;
@@ -57,11 +52,6 @@ namespace UnityEngine
         public int GetInstanceID()
         {
             return (int)s_instanceIds.GetValue(this, o => System.Threading.Interlocked.Increment(ref s_nextInstanceId));
-        }
-
-        public override string ToString()
-        {
-            return (_name ?? "") + " (" + GetType().Name + ")";
         }
 
         // Marks the object destroyed at once (a GameObject takes its components and children along);

@@ -1,7 +1,6 @@
 // Stand-in for Unity (UnityEngine.Quaternion): a rotation. Euler angles are in degrees and apply
 // about z, then x, then y.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -135,11 +134,6 @@ namespace UnityEngine
         public override int GetHashCode()
         {
             return HashCode.Combine(x, y, z, w);
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
         }
     }
 }
