@@ -1,5 +1,3 @@
-using System;
-
 namespace AdminPanelCompanion
 {
     // Messages to players: a centre message to one player, a top-left note to every online admin.
@@ -7,14 +5,7 @@ namespace AdminPanelCompanion
     {
         internal static void SendPlayerText(long uid, string text)
         {
-            if (uid == 0L || string.IsNullOrEmpty(text)) return;
-            if (Wave9.IsHostUid(uid))
-            {
-                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, text);
-                return;
-            }
-            if (ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(uid, "ShowMessage", new object[] { (int)MessageHud.MessageType.Center, text });
+            Wave8Toolkit.Show(uid, MessageHud.MessageType.Center, text);
         }
 
         // Every online admin gets the note, the listen host included.

@@ -59,14 +59,21 @@ namespace AdminPanelCompanion
 
         internal static void SendTopLeft(long uid, string text)
         {
+            Show(uid, MessageHud.MessageType.TopLeft, text);
+        }
+
+        // A message shown to one player: the listen host's own player locally, a peer through the
+        // game's "ShowMessage" RPC.
+        internal static void Show(long uid, MessageHud.MessageType type, string text)
+        {
             if (uid == 0L || string.IsNullOrEmpty(text)) return;
             if (Wave9.IsHostUid(uid))
             {
-                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, text);
+                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(type, text);
                 return;
             }
             if (ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(uid, "ShowMessage", new object[] { (int)MessageHud.MessageType.TopLeft, text });
+            ZRoutedRpc.instance.InvokeRoutedRPC(uid, "ShowMessage", new object[] { (int)type, text });
         }
     }
 }

@@ -113,7 +113,8 @@ namespace AdminPanelCompanion.Tests
             Assert.StartsWith("Killed after 1m 0", s.Text);
             Assert.Contains("(enraged). HP 1500, damage x6. Damage: Bob 300. Deaths: Bob.", s.Text);
         }
-            [Fact]
+
+        [Fact]
         public void Encounter_RefusesNonCreatures_CountsLevels_KeyEngagedPlayers_AndOnlyARecentKillNearby()
         {
             ZNetPeer admin = TestWorld.Start(Prefabs);
