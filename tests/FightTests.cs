@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -265,27 +263,14 @@ namespace AdminPanelCompanion.Tests
             TestWorld.Send(admin, "AP_SrvEncPost", s.Id);
             Assert.Equal(new List<string> { "No Discord webhook is configured on the server." }, TestWorld.Shown(admin));
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using (HttpListener hook = new HttpListener())
+            using (HttpListener hook = TestWorld.Webhook())
             {
-                hook.Prefixes.Add("http://127.0.0.1:" + port + "/hook/");
-                hook.Start();
-                TestWorld.Plugin.Config.Bind("Discord", "WebhookUrl", "", "").Value = "http://127.0.0.1:" + port + "/hook/";
                 admin.m_outbox.Clear();
                 TestWorld.Send(admin, "AP_SrvEncPost", s.Id + 1000);
                 Assert.Empty(TestWorld.Shown(admin));
                 TestWorld.Send(admin, "AP_SrvEncPost", s.Id);
                 Assert.Equal(new List<string> { "Encounter summary queued for Discord." }, TestWorld.Shown(admin));
-                var got = hook.GetContextAsync();
-                Assert.True(got.Wait(10000));
-                string body = new StreamReader(got.Result.Request.InputStream).ReadToEnd();
-                got.Result.Response.StatusCode = 204;
-                got.Result.Response.Close();
-                Assert.Equal("POST", got.Result.Request.HttpMethod);
-                Assert.Equal("{\"embeds\":[{\"title\":\"Boss encounter: Eikthyr\",\"description\":\"" + s.Text + "\",\"color\":16426522}]}", body);
+                Assert.Equal("{\"embeds\":[{\"title\":\"Boss encounter: Eikthyr\",\"description\":\"" + s.Text + "\",\"color\":16426522}]}", TestWorld.NextPost(hook));
             }
         }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using AdminPanelCompanion;
 using BepInEx;
 using UnityEngine;
@@ -87,6 +89,31 @@ namespace AdminPanelCompanion.Tests
                 if (m.TryGetShownMessage(out type, out text)) texts.Add(text);
             }
             return texts;
+        }
+
+        // A listener on this machine that the plugin's webhook setting points at.
+        internal static HttpListener Webhook()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/hook/";
+            free.Stop();
+            HttpListener hook = new HttpListener();
+            hook.Prefixes.Add(url);
+            hook.Start();
+            Plugin.Config.Bind("Discord", "WebhookUrl", "", "").Value = url;
+            return hook;
+        }
+
+        // The body of the next post the webhook listener receives.
+        internal static string NextPost(HttpListener hook)
+        {
+            System.Threading.Tasks.Task<HttpListenerContext> got = hook.GetContextAsync();
+            Assert.True(got.Wait(10000));
+            Assert.Equal("POST", got.Result.Request.HttpMethod);
+            string body = new StreamReader(got.Result.Request.InputStream).ReadToEnd();
+            got.Result.Response.Close();
+            return body;
         }
 
         // Requests from that peer, then frames until the plugin has answered.

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -134,16 +132,12 @@ namespace AdminPanelCompanion.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task TriggerActions()
+        public void TriggerActions()
         {
             ZNetPeer bob, carl, admin = Items(out bob, out carl);
             RandEventSystem.instance.m_events.Add(new RandomEvent { m_name = "army_eikthyr" });
             FeatureStore.Table("warps")["Home"] = Wave9.Pack(Wave9.Vec(new Vector3(7, 8, 9)), "1");
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0); free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
-            string url = "http://127.0.0.1:" + port + "/hook/";
-            HttpListener hook = new HttpListener(); hook.Prefixes.Add(url); hook.Start();
-            TestWorld.Plugin.Config.Bind("Discord", "WebhookUrl", "", "").Value = url + "x";
+            HttpListener hook = TestWorld.Webhook();
             Add(admin, "Go", TChat, "!go", "teleport~100,5,200", "event~ARMY_EIKTHYR", "give~Wood:5", "effect~Rested");
             Add(admin, "Home", TChat, "!home", "teleport~home", "discord~{player} went \"home\"", "teleport~nowhere");
             Say(bob, "!go"); Say(carl, "!go"); Say(bob, "!home");
@@ -159,10 +153,9 @@ namespace AdminPanelCompanion.Tests
             Assert.Equal("Rested".GetStableHashCode(), TestWorld.Last(bob, "AP_ApplySE").ReadInt());
             Assert.Contains(TestWorld.Log, l => l.EndsWith("'Go' fired for Carl (Steam_3): teleport:ok, event:ok, give:no companion on that client, effect:no companion on that client"));
             Assert.Contains(TestWorld.Log, l => l.EndsWith("'Home' fired for Bob (Steam_2): teleport:ok, discord:queued, teleport:unknown warp"));
-            HttpListenerContext ctx = await hook.GetContextAsync().WaitAsync(System.TimeSpan.FromSeconds(10));
             Assert.Equal("{\"embeds\":[{\"title\":\"Trigger\",\"description\":\"Bob went \\\"home\\\"\",\"color\":5793266}]}",
-                new StreamReader(ctx.Request.InputStream).ReadToEnd());
-            ctx.Response.Close(); hook.Stop();
+                TestWorld.NextPost(hook));
+            hook.Stop();
         }
 
         [Fact]
