@@ -161,7 +161,7 @@ namespace AdminPanelCompanion
         {
             r.Register("AP_SrvProgList", new Action<long>(OnList));
             r.Register<string>("AP_SrvProgReq", OnReq);
-            Cache.Clear(); LastKeyEvent.Clear(); _dirty = false; _nextSample = _nextSave = 0f;
+            Cache.Clear();
         }
 
         internal static void Tick()

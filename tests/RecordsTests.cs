@@ -232,7 +232,7 @@ namespace AdminPanelCompanion.Tests
             Wave9Prog.BossKilled += seen;
             try
             {
-                GameHost.Run(1f);
+                GameHost.Run(6f);   // one 5 s sample, wherever the sampling clock stands
                 TestWorld.Spawn("gd_king", new Vector3(40f, 0f, 10f));
                 GameHost.Deliver(Bob, "SetGlobalKey", "defeated_gdking");
                 GameHost.Deliver(admin.m_uid, "SetGlobalKey", "defeated_gdking");
@@ -284,7 +284,7 @@ namespace AdminPanelCompanion.Tests
             FeatureStore.Table("w9_prog")["Steam_9"] = "v1|Olaf|5|1:6,2:7|3:8:SwordIron|eikthyr:9|10~early;11~rushed";
             FeatureStore.Table("w9_prog")["Steam_8"] = "v1|Aaron|5||||";
             FeatureStore.Table("roles")["Steam_2"] = "moderator";
-            GameHost.Run(1f);
+            GameHost.Run(6f);
             TestWorld.Send(bob, "AP_SrvProgList");
             TestWorld.Send(carl, "AP_SrvProgList");
             Assert.Null(TestWorld.Reply(carl, "AP_ProgList"));
