@@ -46,6 +46,7 @@ namespace AdminPanelCompanion
         {
             Wave9.Tick();
             Wave34Core.Tick();
+            Wave5Area.Tick();
         }
 
         internal static void FeatureLog(string msg)

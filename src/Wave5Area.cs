@@ -10,12 +10,18 @@ namespace AdminPanelCompanion
     // no-build (0), no-damage (1) or both (2). Kept in table "w5_external" (key ->
     // Pack(Vec(center), radius, flags)) so that they outlive a restart. Inside a no-build zone
     // placing a piece is refused; inside a no-damage zone a hit on a piece or a character is
-    // dropped.
+    // dropped. The server also acts for remote players: a piece another session made inside a
+    // no-build zone is removed when it reaches the server, and a hit routed through the server to
+    // another player's object inside a no-damage zone is not passed on.
     internal static class Wave5Area
     {
         internal const float ExternalMaxRadius = 100f;
         private const int MaxExternal = 64;
         private const string Tbl = "w5_external";
+        private const string NoBuildText = "Building is not allowed in this protected area.";
+        private static readonly int DamageHash = StringExtensionMethods.GetStableHashCode("RPC_Damage");
+        // Objects other sessions made inside a no-build zone, removed on the next tick.
+        private static readonly List<ZDOID> Arrived = new List<ZDOID>();
 
         private sealed class Ext
         {
@@ -70,6 +76,18 @@ namespace AdminPanelCompanion
             return false;
         }
 
+        internal static void Tick()
+        {
+            if (Arrived.Count == 0) return;
+            foreach (ZDOID id in Arrived)
+            {
+                ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
+                if (zdo == null || (Wave9.KindOf(zdo.GetPrefab()) & Wave9.KPiece) == 0) continue;
+                if (Wave9.DestroyZdo(zdo)) Wave1Moderation.SendPlayerText(id.UserID, NoBuildText);
+            }
+            Arrived.Clear();
+        }
+
         [HarmonyPatch]
         internal static class Protection
         {
@@ -80,11 +98,45 @@ namespace AdminPanelCompanion
                 try
                 {
                     if (!Blocked(pos, true)) return true;
-                    __instance.Message(MessageHud.MessageType.Center, "Building is not allowed in this protected area.");
+                    __instance.Message(MessageHud.MessageType.Center, NoBuildText);
                     __result = false;
                     return false;
                 }
                 catch (Exception) { return true; }
+            }
+
+            [HarmonyPatch(typeof(ZDOMan), "CreateNewZDO", new[] { typeof(ZDOID), typeof(Vector3), typeof(int) })]
+            [HarmonyPostfix]
+            private static void NoBuildRemote(ZDO __result)
+            {
+                try
+                {
+                    if (Wave9.IsServer && __result.m_uid.UserID != ZDOMan.GetSessionID() && Blocked(__result.GetPosition(), true))
+                        Arrived.Add(__result.m_uid);
+                }
+                catch (Exception) { }
+            }
+
+            // A routed hit passing through the server to the owner of an object inside a
+            // no-damage zone is dropped here (header: msg id, sender, target peer, target ZDOID,
+            // then the method hash at byte 36).
+            [HarmonyPatch(typeof(ZRoutedRpc), "RPC_RoutedRPC")]
+            [HarmonyPrefix]
+            private static bool NoDamageRouted(ZPackage pkg)
+            {
+                int savedPos = pkg.GetPos();
+                try
+                {
+                    if (!Wave9.IsServer || ZDOMan.instance == null) return true;
+                    pkg.SetPos(36);
+                    if (pkg.ReadInt() != DamageHash) return true;
+                    pkg.SetPos(16);
+                    if (pkg.ReadLong() == ZNet.instance.GetUID()) return true;
+                    ZDO zdo = ZDOMan.instance.GetZDO(pkg.ReadZDOID());
+                    return zdo == null || !Blocked(zdo.GetPosition(), false);
+                }
+                catch (Exception) { return true; }
+                finally { pkg.SetPos(savedPos); }
             }
 
             [HarmonyPatch(typeof(WearNTear), "RPC_Damage")]

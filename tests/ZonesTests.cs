@@ -169,5 +169,37 @@ namespace AdminPanelCompanion.Tests
             Assert.Equal(safe.Rules, Set(admin, 0, safe).Single().Rules);
             Assert.False(Place(new Vector3(210, 0, 5)));
         }
+
+        [Fact]
+        public void NoBuildRemovesARemotePlayersNewPiece()
+        {
+            ZNetPeer admin = TestWorld.Start(Walls);
+            ZNetPeer bob = GameHost.AddPeer(2002, "Steam_2", "Bob", new Vector3(100, 0, 100), 6002);
+            int wall = "wood_wall".GetStableHashCode();
+            ZDO before = ZDOMan.instance.CreateNewZDO(new ZDOID(2002, 1), new Vector3(105, 0, 100), wall);
+            Set(admin, 0, new Z.Zone { Name = "Keep", Cx = 100, Cz = 100, R = 30, Rules = Z.RNoBuild });
+            ZDO inside = ZDOMan.instance.CreateNewZDO(new ZDOID(2002, 2), new Vector3(110, 0, 110), wall);
+            ZDO outside = ZDOMan.instance.CreateNewZDO(new ZDOID(2002, 3), new Vector3(140, 0, 100), wall);
+            GameHost.Run(0.3f);
+            Assert.Null(ZDOMan.instance.GetZDO(inside.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(outside.m_uid));
+            Assert.NotNull(ZDOMan.instance.GetZDO(before.m_uid));
+            Assert.Equal(new[] { "Building is not allowed in this protected area." }, TestWorld.Shown(bob));
+        }
+
+        [Fact]
+        public void NoDamageDropsHitsRoutedToAnotherPlayersObject()
+        {
+            ZNetPeer admin = TestWorld.Start(Walls);
+            ZNetPeer bob = GameHost.AddPeer(2002, "Steam_2", "Bob", new Vector3(500, 0, 0), 6002);
+            Set(admin, 0, new Z.Zone { Name = "Safe", Cx = 200, R = 30, Rules = Z.RNoDamage });
+            ZDO wallIn = TestWorld.Spawn("wood_wall", new Vector3(210, 0, 0)), wallOut = TestWorld.Spawn("wood_wall", new Vector3(240, 0, 0));
+            foreach (ZDO z in new[] { wallIn, wallOut })
+            {
+                z.SetOwner(2002);
+                GameHost.Deliver(TestWorld.AdminUid, 2002, z.m_uid, "RPC_Damage", new HitData { m_damage = { m_blunt = 5 } });
+            }
+            Assert.Equal(new[] { wallOut.m_uid }, bob.m_outbox.Where(m => m.Method == "RPC_Damage").Select(m => m.TargetZDO));
+        }
     }
 }

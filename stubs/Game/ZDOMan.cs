@@ -3,6 +3,7 @@
 // centred on the world origin (sectors beyond it in a side dictionary), and keeps the portals in a
 // list of their own. This process's session id stamps the ids of the objects it creates.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZDOMan
@@ -75,6 +76,7 @@ public class ZDOMan
     }
 
     // A new object with a given id (host side: objects other sessions made).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ZDO CreateNewZDO(ZDOID id, Vector3 position, int prefabHash)
     {
         ZDO zdo = new ZDO(id, position);
