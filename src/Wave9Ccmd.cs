@@ -218,8 +218,9 @@ namespace AdminPanelCompanion
                             // original range is kept.
                             __instance.m_randomMoveRange = range > 0f ? range : o.MoveRange;
                             // Guard restores normal targeting in case an earlier follow or passive
-                            // order switched it off.
+                            // order switched it off, and drops an untamed creature's follow target.
                             character.m_aiCannotTargetOthers = o.CannotTarget;
+                            if (__instance.GetFollowTarget() != null && !character.IsTamed()) { __instance.SetFollowTarget(null); }
                             break;
                         case 3: // passive
                             character.m_aiCannotTargetOthers = true;

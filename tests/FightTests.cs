@@ -313,11 +313,15 @@ namespace AdminPanelCompanion.Tests
             Assert.True(Vector3.Distance(boarZ.GetPosition(), carl.transform.position) <= 3.01f);
 
             Vector3 post = new Vector3(-30f, 0f, 40f);
+            carl.SetPosition(new Vector3(300f, 0f, 300f));
             Order(admin, 2, 1, Vector3.zero, boarZ.m_uid, "", post, 5f);
             Assert.True(boarZ.GetBool(ZDOVars.s_patrol, false));
             Assert.Equal(post, boarZ.GetVec3(ZDOVars.s_patrolPoint, Vector3.zero));
             Assert.Equal(5f, ai.m_randomMoveRange);
             Assert.False(boar.m_aiCannotTargetOthers);
+            GameHost.Run(20f);
+            Assert.Null(ai.GetFollowTarget());
+            Assert.True(Vector3.Distance(boarZ.GetPosition(), post) <= 5.01f);
 
             Order(admin, 4, 1, Vector3.zero, boarZ.m_uid, "Bob", Vector3.zero, 0f);
             Assert.Same(bob, ai.GetTargetCreature());
