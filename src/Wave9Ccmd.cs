@@ -225,6 +225,8 @@ namespace AdminPanelCompanion
                         case 3: // passive
                             character.m_aiCannotTargetOthers = true;
                             TargetCreature.Invoke(__instance) = null; TargetStatic.Invoke(__instance) = null;
+                            // An untamed creature's follow target from an earlier follow order is dropped.
+                            if (__instance.GetFollowTarget() != null && !character.IsTamed()) { __instance.SetFollowTarget(null); }
                             break;
                         case 4: // attack target player
                             Player hit = FindPlayer(zdo.GetString(KeyTarget, ""));

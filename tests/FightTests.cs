@@ -333,6 +333,11 @@ namespace AdminPanelCompanion.Tests
             Assert.False(boar.m_aiCannotTargetOthers);
             Assert.Null(ai.GetFollowTarget());
 
+            Order(admin, 1, 1, Vector3.zero, boarZ.m_uid, "Bob", Vector3.zero, 0f);
+            Assert.Same(bob.gameObject, ai.GetFollowTarget());
+            Order(admin, 3, 1, Vector3.zero, boarZ.m_uid, "", Vector3.zero, 0f);
+            Assert.Null(ai.GetFollowTarget());
+
             Order(admin, 3, 0, new Vector3(500f, 0f, 500f), ZDOID.None, "", Vector3.zero, 0f);
             Assert.Equal(new List<string> { "No creatures found for that order." }, TestWorld.Shown(admin));
         }
