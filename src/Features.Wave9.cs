@@ -447,17 +447,17 @@ namespace AdminPanelCompanion
                     return false;
                 }
 
-                // The old pieces go before the spawn. Spawning first would leave two copies of
-                // every piece standing in the same spots.
-                foreach (ZDO z in doomed) if (Wave9.DestroyZdo(z)) deleted++;
-                // The proxy is destroyed separately, because the doomed loop skips it.
-                // SpawnLocation then places a fresh one.
-                if (proxy != null) Wave9.DestroyZdo(proxy);
-
                 List<GameObject> kept = new List<GameObject>();
                 // SpawnMode.Ghost with a list of kept objects. Every GameObject handed back is
-                // destroyed right after, and only the count is logged.
+                // destroyed right after, and only the count is logged. The spawn comes first, so
+                // a spawn that throws leaves the old location standing.
                 _spawnLocation.Invoke(zs, new object[] { li.m_location, seed, pos, rot, ZoneSystem.SpawnMode.Ghost, kept, false });
+
+                // The old pieces go after the spawn; the doomed list holds only them.
+                foreach (ZDO z in doomed) if (Wave9.DestroyZdo(z)) deleted++;
+                // The proxy is destroyed separately, because the doomed loop skips it.
+                // SpawnLocation has placed a fresh one.
+                if (proxy != null) Wave9.DestroyZdo(proxy);
                 foreach (GameObject g in kept)
                     if (g != null) UnityEngine.Object.Destroy(g);
                 CompanionPlugin.FeatureLog("Location reset: " + li.m_location.m_prefabName + " in zone " + zone.x + "," + zone.y + " - " + deleted + " old object(s) removed, " + kept.Count + " re-spawned.");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -75,6 +76,8 @@ namespace AdminPanelCompanion.Tests
             admin.m_outbox.Clear();
             TestWorld.Send(admin, "AP_SrvBasesAct", Pkg(1, gen, id, type, pct));
         }
+
+        private static bool SpawnThrows() { throw new InvalidOperationException("spawn"); }
 
         private static bool Alive(ZDO z) { return ZDOMan.instance.GetZDO(z.m_uid) != null; }
 
@@ -370,6 +373,16 @@ namespace AdminPanelCompanion.Tests
             Assert.Contains(TestWorld.Shown(admin), t => t.Contains("1 refused (Ruin1 at zone 5,5: 1 chest(s) still hold items"));
             Assert.True(Alive(chest) && Alive(wall));
             Assert.Single(ZDOMan.instance.m_objectsByID.Values, z => z.GetPrefab() == "TreasureChest_ruin".GetStableHashCode());
+
+            // a spawn that throws leaves the old location standing
+            Loot(a, true);
+            Harmony h = new Harmony("tests.spawnthrows");
+            h.Patch(AccessTools.Method(typeof(ZoneSystem), "SpawnLocation"), new HarmonyMethod(typeof(BasesTests), nameof(SpawnThrows)));
+            admin.m_outbox.Clear();
+            try { TestWorld.Send(admin, "AP_SrvLocrReset", Pkg(1, 0, 5, 5, "", 0)); }
+            finally { h.UnpatchAll("tests.spawnthrows"); }
+            Assert.Contains(TestWorld.Shown(admin), t => t.Contains("1 failed"));
+            Assert.True(Alive(chest) && Alive(wall));
 
             // a type reset touches only zones a scan saw looted
             admin.m_outbox.Clear();
