@@ -353,7 +353,7 @@ namespace AdminPanelCompanion
         // Vehicles are never compared or restored: a ship/cart carries a
         // creator, and "recreate removed pieces" / "remove added pieces"
         // must never duplicate or delete one.
-        private static bool IsVehicle(int prefab) { return (Wave9.KindOf(prefab) & 24) != 0; }
+        private static bool IsVehicle(int prefab) { return (Wave9.KindOf(prefab) & (Wave9.KShip | Wave9.KCart)) != 0; }
 
         /// <summary>
         /// Live counterpart of ParseSet. It applies the same creator, radius, vehicle and cap
@@ -959,7 +959,7 @@ namespace AdminPanelCompanion
                             int pv, lt;
                             // Only prefabs whose kind has bit 64 set are treated as containers.
                             // Those holding at least one item record are kept.
-                            if ((Wave9.KindOf(o.Prefab) & 64) != 0 && bytes != null &&
+                            if ((Wave9.KindOf(o.Prefab) & Wave9.KContainer) != 0 && bytes != null &&
                                 InvCodec.Parse(bytes, out pv, out lt, ScratchRecs) && ScratchRecs.Count > 0)
                             {
                                 // The scratch list is cleared on both paths so the next Parse
