@@ -468,7 +468,7 @@ namespace AdminPanelCompanion
         }
 
         // Int-prefixed counts from version 33, a single byte before.
-        private static int NumItems(ZPackage pkg, int ver) { return ver >= 33 ? pkg.ReadNumItems() : (int)pkg.ReadByte(); }
+        private static int NumItems(ZPackage pkg, int ver) { return ver >= 33 ? pkg.ReadNumItems() : pkg.ReadByte(); }
 
         // Decodes one saved ZDO. Returns null for objects without a
         // creator unless allObjects is set.
