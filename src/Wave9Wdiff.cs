@@ -805,7 +805,7 @@ namespace AdminPanelCompanion
                 if (add != null) { foreach (Obj o in add) { creators.TryGetValue(o.Creator, out int n); creators[o.Creator] = n + 1; } }
                 if (rem != null) { foreach (Obj o in rem) { creators.TryGetValue(o.Creator, out int n); creators[o.Creator] = n + 1; } }
                 List<KeyValuePair<long, int>> who = new List<KeyValuePair<long, int>>(creators);
-                who.Sort((x, y2) => y2.Value.CompareTo(x.Value));
+                who.Sort((x, y) => y.Value.CompareTo(x.Value));
                 List<string> names = new List<string>();
                 for (int j = 0; j < who.Count && j < 3; j++)
                 {
@@ -946,8 +946,8 @@ namespace AdminPanelCompanion
                             // The object is looked up again by its live id and must still have the
                             // same prefab and lie within 0.2 m. A recycled id or a moved piece is
                             // skipped.
-                            ZDO z0 = man.GetZDO(o.LiveId);
-                            if (z0 == null || z0.GetPrefab() != o.Prefab || (z0.GetPosition() - o.Pos).sqrMagnitude > 0.04f)
+                            ZDO zdo = man.GetZDO(o.LiveId);
+                            if (zdo == null || zdo.GetPrefab() != o.Prefab || (zdo.GetPosition() - o.Pos).sqrMagnitude > 0.04f)
                             {
                                 skipped++;          // gone or changed since the comparison
                                 continue;
@@ -955,7 +955,7 @@ namespace AdminPanelCompanion
                             // Never delete a container that holds items -
                             // a stale comparison must not turn into item
                             // loss.
-                            byte[] bytes = InvCodec.ReadBlob(z0);
+                            byte[] bytes = InvCodec.ReadBlob(zdo);
                             int pv, lt;
                             // Only prefabs whose kind has bit 64 set are treated as containers.
                             // Those holding at least one item record are kept.
@@ -969,7 +969,7 @@ namespace AdminPanelCompanion
                                 continue;
                             }
                             ScratchRecs.Clear();
-                            if (Wave9.DestroyZdo(z0))
+                            if (Wave9.DestroyZdo(zdo))
                             {
                                 done++;
                             }
