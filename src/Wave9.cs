@@ -10,9 +10,7 @@ using UnityEngine;
 namespace AdminPanelCompanion
 {
     // ===================================================================
-    // AdminPanelCompanion - Wave 9
-    //
-    // Round-3 feature host: registers each feature's init, RPC registration and
+    // Feature host: registers each feature's init, RPC registration and
     // per-frame tick, and provides the shared helpers those features use.
     // ===================================================================
 

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace AdminPanelCompanion
 {
     /// <summary>
-    /// Wave 9.zown — ZDO OWNERSHIP: who holds how much (top N owners, their busiest zone and nearby candidates).
+    /// ZDO ownership: who holds how much (top N owners, their busiest zone and nearby candidates).
     ///
     /// AP_SrvZownReq runs a world scan and replies with the owner table. AP_SrvZownMove takes a spot, a radius and a
     /// target: the persistent ZDOs inside it whose kind is not excluded get the new owner (0 = released to the engine's
