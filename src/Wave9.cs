@@ -51,7 +51,7 @@ namespace AdminPanelCompanion
         internal static readonly int KeyMaxHealth = "max_health".GetStableHashCode();
         internal static readonly int KeyLevel = "level".GetStableHashCode();
         internal static readonly int KeyEnabled = "enabled".GetStableHashCode();
-        internal static readonly int KeyTag = StringExtensionMethods.GetStableHashCode("tag");
+        internal static readonly int KeyTag = "tag".GetStableHashCode();
         internal static readonly int KeyItemData = "itemData".GetStableHashCode();
 
         // Prefab classifier bits.
