@@ -178,7 +178,7 @@ namespace AdminPanelCompanion
             {
                 // objects of the excluded kinds keep whatever owner they have
                 if (!z.Persistent || z.GetOwner() == target) continue;
-                if ((Wave9.KindOf(z.GetPrefab()) & 536) != 0) continue;
+                if ((Wave9.KindOf(z.GetPrefab()) & (Wave9.KShip | Wave9.KCart | Wave9.KPlayer)) != 0) continue;
                 // A ZDO whose SetOwner throws keeps its owner and is not counted.
                 try { z.SetOwner(target); n++; } catch (Exception) { }
             }
