@@ -448,7 +448,7 @@ namespace AdminPanelCompanion
             // The radius is clamped to 1–192 and the sector area to 1–3, each sector 64 wide; for
             // example, radius 100 gives ceil(100/64) = 2.
             radius = Mathf.Clamp(radius, 1f, 192f);
-            int area = Mathf.Clamp(Mathf.CeilToInt(radius / 64f), 1, 3);
+            int area = Mathf.Clamp(Mathf.CeilToInt(radius / ZoneSystem.c_ZoneSize), 1, 3);
             BlockScratch.Clear();
             try { ZoneCompat.FindSectorObjects(zdoMan, ZoneSystem.GetZone(center), area, BlockScratch); }
             catch (Exception) { return into; }
