@@ -459,7 +459,7 @@ namespace AdminPanelCompanion
             int kind = Wave9.KindOf(hash);
             // Bit 64 marks container prefabs and bit 128 marks ground drops, as returned by
             // Wave9.KindOf.
-            if ((kind & 64) != 0)
+            if ((kind & Wave9.KContainer) != 0)
             {
                 byte[] blob = InvCodec.ReadBlob(zdo);
                 if (blob == null) return;
@@ -480,7 +480,7 @@ namespace AdminPanelCompanion
                 s.Scratch.Clear();
                 return;
             }
-            if ((kind & 128) != 0)
+            if ((kind & Wave9.KItemDrop) != 0)
             {
                 byte[] blob = zdo.GetByteArray(Wave9.KeyItemData, null);
                 // A missing or very short item blob is skipped before the full load.
