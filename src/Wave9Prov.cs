@@ -568,8 +568,8 @@ namespace AdminPanelCompanion
                 for (int i = 0; i < n; i++)
                 {
                     string prefab = Wave9.CleanName(pkg.ReadString(), 64);
-                    // A client-supplied stamp is cut to FindingCap characters before it is parsed.
-                    string stamp = Wave9.Clean(pkg.ReadString(), FindingCap);
+                    // A client-supplied stamp is cut to 120 characters before it is parsed.
+                    string stamp = Wave9.Clean(pkg.ReadString(), 120);
                     // Client numbers are clamped to 1..100000 before they are summed.
                     int stack = Mathf.Clamp(pkg.ReadInt(), 1, 100000);
                     int max = Mathf.Clamp(pkg.ReadInt(), 1, 100000);
