@@ -100,14 +100,14 @@ namespace AdminPanelCompanion
             if (kind == 0) return;
             // Each object lands on at most one layer: the first matching enabled branch returns,
             // checked as wards, portals, vehicles, tames.
-            if ((kind & 2) != 0 && On(LWards))
+            if ((kind & Wave9.KWard) != 0 && On(LWards))
             {
                 bool en = zdo.GetBool(Wave9.KeyEnabled, false);
                 string name = zdo.GetString(Wave9.KeyCreatorName, "");
                 Add(LWards, zdo.GetPosition(), WardRadiusOf(prefab), (en ? "" : "(off) ") + (name.Length > 0 ? name : "?"));
                 return;
             }
-            if ((kind & 4) != 0 && On(LPortals))
+            if ((kind & Wave9.KPortal) != 0 && On(LPortals))
             {
                 string tag = zdo.GetString(Wave9.KeyTag, "");
                 string dst = "";
@@ -126,13 +126,13 @@ namespace AdminPanelCompanion
                 Add(LPortals, zdo.GetPosition(), 0f, (tag.Length > 0 ? tag : "(no tag)") + (dst.Length > 0 ? dst : " (unlinked)"));
                 return;
             }
-            if ((kind & 24) != 0 && On(LVehicles))
+            if ((kind & (Wave9.KShip | Wave9.KCart)) != 0 && On(LVehicles))
             {
                 Add(LVehicles, zdo.GetPosition(), 0f, Wave9.PrefabName(prefab));
                 return;
             }
             // Kind bit 512 excludes an entry from the tames layer even when it is flagged tamed.
-            if ((kind & 32) != 0 && (kind & 512) == 0 && On(LTames)
+            if ((kind & Wave9.KCharacter) != 0 && (kind & Wave9.KPlayer) == 0 && On(LTames)
                 && zdo.GetBool(Wave9.KeyTamed, false))
             {
                 string nm = zdo.GetString(KeyTamedName, "");
