@@ -39,7 +39,7 @@ namespace AdminPanelCompanion
             r.Register<ZPackage>("AP_SrvOvlReq", OnReq);
         }
 
-        private static readonly int KeyTamedName = StringExtensionMethods.GetStableHashCode("TamedName");
+        private static readonly int KeyTamedName = "TamedName".GetStableHashCode();
 
         private static readonly List<long> Waiting = new List<long>();
 
