@@ -272,10 +272,9 @@ namespace AdminPanelCompanion
         internal static string NameOf(int hash)
         {
             if (hash == 0) return "";
-            object db;
-            try { db = ObjectDB.instance; }
+            ObjectDB objectDb;
+            try { objectDb = ObjectDB.instance; }
             catch (Exception) { return ""; }
-            ObjectDB objectDb = db as ObjectDB;
             if (objectDb == null) return "";
             // The cache is tied to one ObjectDB by reference. A new instance clears it, so names
             // are never served from an earlier database.
