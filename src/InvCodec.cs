@@ -287,7 +287,7 @@ namespace AdminPanelCompanion
             if (_names.TryGetValue(hash, out name)) return name;
             try
             {
-                UnityEngine.GameObject prefab = objectDb.GetItemPrefab(hash);
+                GameObject prefab = objectDb.GetItemPrefab(hash);
                 name = prefab != null ? prefab.name : "";
             }
             catch (Exception) { name = ""; }
