@@ -41,15 +41,15 @@ namespace AdminPanelCompanion
         }
 
         /// <summary>After edits we write the byte[] form; the stale string form is removed.</summary>
-        internal static void WriteBlob(ZDO stub, byte[] data)
+        internal static void WriteBlob(ZDO zdo, byte[] data)
         {
-            if (stub == null) return;
+            if (zdo == null) return;
             // A null list is written as an empty array. ReadBlob treats an empty array as absent
             // and falls back to the string form.
-            stub.Set(KeyItems, data ?? new byte[0]);
+            zdo.Set(KeyItems, data ?? new byte[0]);
             // That fallback is why the string copy is removed; otherwise an empty byte[] would
             // bring back the old items from the string.
-            try { stub.RemoveString(KeyItems); } catch (Exception) {}
+            try { zdo.RemoveString(KeyItems); } catch (Exception) {}
         }
 
         internal static bool Parse(string b64, out int version, out int declared,
