@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace AdminPanelCompanion
 {
-    // Round 3 slice H, "undo and activity". The server keeps a bounded log of admin-made changes
+    // Undo and activity. The server keeps a bounded log of admin-made changes
     // (gives, teleports, spawns, skill raises, effects, bans, and removed or moved pieces). Undo
     // reverses where reversal is possible and says out loud where it is not.
     //
@@ -93,7 +93,7 @@ namespace AdminPanelCompanion
             return e;
         }
 
-        // Called by the other rounds' handlers right where they perform an action. `data` is
+        // Called by the other features' handlers right where they perform an action. `data` is
         // whatever the reversal needs (a serial, prior skill+delta, an SE hash, a record to re-create).
         internal static void Note(long admin, string kind, long target, string data, string summary)
         {
