@@ -127,8 +127,8 @@ namespace AdminPanelCompanion
         private static bool IsBuildPiece(int prefab)
         {
             int k = Wave9.KindOf(prefab);
-            // Bit 1 must be set, and every bit in 544 must be clear.
-            return (k & 1) != 0 && (k & 544) == 0;
+            // It must be a piece, and neither a character nor a player.
+            return (k & Wave9.KPiece) != 0 && (k & (Wave9.KCharacter | Wave9.KPlayer)) == 0;
         }
 
         // A journalled piece is a base64 record: a short format version, an int, then the object as
