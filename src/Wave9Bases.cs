@@ -35,10 +35,10 @@ namespace AdminPanelCompanion
         private const int MinPieces = 5;              // fewer pieces are not a base
         private const int ActCap = 20000;             // absolute safety cap per act
 
-        private const int PieceKind = 1;              // Wave9.KindOf flags used here
-        private const int VehicleKinds = 24;
-        private const int ContainerKinds = 64;
-        private const int KeptKinds = 68;             // pieces a ruin leaves standing
+        private const int PieceKind = Wave9.KPiece;   // Wave9.KindOf flags used here
+        private const int VehicleKinds = Wave9.KShip | Wave9.KCart;
+        private const int ContainerKinds = Wave9.KContainer;
+        private const int KeptKinds = Wave9.KContainer | Wave9.KPortal; // pieces a ruin leaves standing
 
         private sealed class Base
         {
