@@ -435,7 +435,7 @@ namespace AdminPanelCompanion
                         // Next(100) yields 0..99, so a piece survives when the roll is at or above
                         // pct2. With pct2 = 30, about 30 of 100 eligible pieces go. Kept kinds are
                         // excluded before the roll, so the share applies only to the rest.
-                        if (rng.Next(BaseCap) >= pct2) continue;
+                        if (rng.Next(100) >= pct2) continue;
                         if (Wave9.DestroyZdo(q)) done++;
                     }
                     CompanionPlugin.SrvAudit(sender, "BaseRuin", string.Format("base #{0} at {1}: removed {2} piece(s) (~{3}%)", b.Id, Wave9.Vec(b.Center), done, pct2));
