@@ -524,10 +524,10 @@ namespace AdminPanelCompanion
                 string dir = SnapDir();
                 if (dir == null) return -1;
                 ZDOMan z = ZDOMan.instance;
-                var stop = new ZPackage();
+                var pkg = new ZPackage();
                 // A short format tag comes first, followed by the object count. Restore reads the
                 // short back and passes it to the ZDO reader.
-                stop.Write((short)42);
+                pkg.Write((short)42);
                 var live = new List<ZDO>();
                 // Live ZDOs are gathered before the count is written, so the stored count matches
                 // the records exactly.
@@ -536,12 +536,12 @@ namespace AdminPanelCompanion
                     ZDO q = z.GetZDO(pid);
                     if (q != null) live.Add(q);
                 }
-                stop.Write(live.Count);
+                pkg.Write(live.Count);
                 // Each live ZDO is saved into the same package in order, right after the count,
                 // which is the layout restore reads back.
-                foreach (ZDO q in live) q.Save(stop);
+                foreach (ZDO q in live) q.Save(pkg);
                 file = "w9_base_" + b.Id + "_" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".zdos";
-                File.WriteAllBytes(Path.Combine(dir, file), stop.GetArray());
+                File.WriteAllBytes(Path.Combine(dir, file), pkg.GetArray());
                 // The return value is the number of objects saved. -1 is reserved for failure.
                 return live.Count;
             }
@@ -593,22 +593,22 @@ namespace AdminPanelCompanion
             ZDOMan z = ZDOMan.instance;
             string dir = SnapDir();
             if (z == null || dir == null) return;
-            string stop = Path.Combine(dir, name);
-            if (!File.Exists(stop)) { Wave9.Tell(sender, "That snapshot no longer exists."); return; }
+            string path = Path.Combine(dir, name);
+            if (!File.Exists(path)) { Wave9.Tell(sender, "That snapshot no longer exists."); return; }
 
             // Once moved, the file no longer matches "*.zdos", so it drops out of the listing and
             // cannot be picked again.
-            string working = stop + ".restoring";
+            string working = path + ".restoring";
             byte[] data;
             try
             {
                 // Claim the shared file once it is read: a retried routed RPC, or a slow restore, must not
                 // run the same snapshot twice on one server.
-                data = File.ReadAllBytes(stop);
+                data = File.ReadAllBytes(path);
                 // A leftover working copy from an earlier attempt is deleted first, because
                 // File.Move fails if the target exists.
                 if (File.Exists(working)) File.Delete(working);
-                File.Move(stop, working);
+                File.Move(path, working);
             }
             catch (Exception x)
             {
@@ -638,7 +638,7 @@ namespace AdminPanelCompanion
             }
             try
             {
-                string claimed = stop + ".restored";
+                string claimed = path + ".restored";
                 // Any earlier ".restored" copy is replaced, so the most recent restore of this
                 // name is the one kept.
                 if (File.Exists(claimed)) File.Delete(claimed);
