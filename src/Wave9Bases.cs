@@ -403,14 +403,14 @@ namespace AdminPanelCompanion
                     {
                         ZDO q = z.GetZDO(pid);
                         if (q == null) continue;
-                        lines.Append(pid.UserID.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append(':')
-                             .Append(pid.ID.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('|')
-                             .Append(q.GetLong(Wave9.KeyCreator, 0L).ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('\n');
+                        lines.Append(pid.UserID.ToString(CultureInfo.InvariantCulture)).Append(':')
+                             .Append(pid.ID.ToString(CultureInfo.InvariantCulture)).Append('|')
+                             .Append(q.GetLong(Wave9.KeyCreator, 0L).ToString(CultureInfo.InvariantCulture)).Append('\n');
                     }
                     string snap;
                     // The record is written before any Set call. If the write fails, the method
                     // returns with no piece changed.
-                    if (!WriteSnapFile("w9_claim_" + b.Id + "_" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".txt", Encoding.UTF8.GetBytes(lines.ToString()), out snap))
+                    if (!WriteSnapFile("w9_claim_" + b.Id + "_" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".txt", Encoding.UTF8.GetBytes(lines.ToString()), out snap))
                     { Wave9.Tell(sender, "Refused: the claim record could not be written, so nothing was changed."); return; }
                     foreach (ZDOID pid in b.Pieces)
                     {
@@ -540,7 +540,7 @@ namespace AdminPanelCompanion
                 // Each live ZDO is saved into the same package in order, right after the count,
                 // which is the layout restore reads back.
                 foreach (ZDO q in live) q.Save(pkg);
-                file = "w9_base_" + b.Id + "_" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".zdos";
+                file = "w9_base_" + b.Id + "_" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".zdos";
                 File.WriteAllBytes(Path.Combine(dir, file), pkg.GetArray());
                 // The return value is the number of objects saved. -1 is reserved for failure.
                 return live.Count;
