@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace AdminPanelCompanion
 {
-    // Wave 9 - scripted triggers (P2-59, P2-60, P2-66): 'when X then Y'. A
+    // Scripted triggers: 'when X then Y'. A
     // small server-side rule engine over detectors/actions that already exist:
     // player join, zone entry, boss-kill credit, player death, admin chat and a
     // daily clock. Actions: broadcast, message, discord, teleport, event, give
