@@ -32,7 +32,7 @@ namespace AdminPanelCompanion
             public string Param = "";
             public int Role;            // 0 any / 1 admins only / 2 non-admins only
             public bool First;          // only the first time this player meets it
-            public int Cooldown;        // seconds, die pro Spieler
+            public int Cooldown;        // seconds, per player
             public List<string> Actions = new List<string>();
             public readonly Dictionary<string, float> LastFire = new Dictionary<string, float>(StringComparer.Ordinal);
             public long Fired;          // lifetime count
