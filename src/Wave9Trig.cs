@@ -565,7 +565,7 @@ namespace AdminPanelCompanion
                         if (!Wave9Sef.ApplyTo(uid, se.Substring(6), out ferr)) return ferr;
                         return "ok";
                     }
-                    int hash = StringExtensionMethods.GetStableHashCode(se);
+                    int hash = se.GetStableHashCode();
                     // When ObjectDB is not up, the name check is skipped and the effect is sent
                     // anyway.
                     if (ObjectDB.instance != null && ObjectDB.instance.GetStatusEffect(hash) == null)
