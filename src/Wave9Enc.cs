@@ -76,9 +76,9 @@ namespace AdminPanelCompanion
         }
 
         // ----- damage scaling + per-player damage tracking -----
-        internal static readonly int KeyEnc = StringExtensionMethods.GetStableHashCode("ap_enc");
-        internal static readonly int KeyEncDmg = StringExtensionMethods.GetStableHashCode("ap_enc_dmg");
-        static readonly int RpcDamageHash = StringExtensionMethods.GetStableHashCode("RPC_Damage");
+        internal static readonly int KeyEnc = "ap_enc".GetStableHashCode();
+        internal static readonly int KeyEncDmg = "ap_enc_dmg".GetStableHashCode();
+        static readonly int RpcDamageHash = "RPC_Damage".GetStableHashCode();
         static readonly Dictionary<ZDOID, Fight> ByBoss = new Dictionary<ZDOID, Fight>();
         static float _lastKillAt = -100f;
         static Vector3 _lastKillPos;
