@@ -31,9 +31,9 @@ namespace AdminPanelCompanion
         /// creature; the server never fills this.
         /// </summary>
         private static readonly Dictionary<int, Orig> Originals = new Dictionary<int, Orig>();
-        internal static readonly int KeyCmd = StringExtensionMethods.GetStableHashCode("ap_cmd");
-        internal static readonly int KeyTarget = StringExtensionMethods.GetStableHashCode("ap_cmd_t");
-        internal static readonly int KeyRadius = StringExtensionMethods.GetStableHashCode("ap_cmd_r");
+        internal static readonly int KeyCmd = "ap_cmd".GetStableHashCode();
+        internal static readonly int KeyTarget = "ap_cmd_t".GetStableHashCode();
+        internal static readonly int KeyRadius = "ap_cmd_r".GetStableHashCode();
 
         private static readonly AccessTools.FieldRef<BaseAI, ZNetView> NView = AccessTools.FieldRefAccess<BaseAI, ZNetView>("m_nview");
         private static readonly AccessTools.FieldRef<BaseAI, Character> CharacterRef = AccessTools.FieldRefAccess<BaseAI, Character>("m_character");
