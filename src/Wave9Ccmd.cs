@@ -102,7 +102,7 @@ namespace AdminPanelCompanion
                 int kind = Wave9.KindOf(z.GetPrefab());
                 // Kind bits: only entries with bit 32 and without bit 512 are accepted as
                 // creatures for orders.
-                if ((kind & 32) == 0 || (kind & 512) != 0) { continue; }
+                if ((kind & Wave9.KCharacter) == 0 || (kind & Wave9.KPlayer) != 0) { continue; }
                 // At most Cap (100) creatures are ordered per request; the rest in range are left
                 // untouched.
                 if (n >= Cap) { break; }
