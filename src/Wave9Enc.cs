@@ -347,7 +347,7 @@ namespace AdminPanelCompanion
         {
             ZDO a = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
             // Bit 512 of the prefab kind marks a player prefab.
-            return a != null && (Wave9.KindOf(a.GetPrefab()) & 512) != 0;
+            return a != null && (Wave9.KindOf(a.GetPrefab()) & Wave9.KPlayer) != 0;
         }
 
         static void ReportSoon()
