@@ -210,7 +210,7 @@ namespace AdminPanelCompanion
                     // Engaged players: read from the attacker keys on the boss's ZDO.
                     foreach (ZNetPeer peer in Wave9.ReadyPeers())
                         if (zdo.GetBool(ZDOVars.s_attackers.ToString(
-                            System.Globalization.CultureInfo.InvariantCulture) + peer.m_playerName, false))
+                            CultureInfo.InvariantCulture) + peer.m_playerName, false))
                             f.Players.Add(peer.m_playerName);
                     // BOSS ENRAGE. At the configured elapsed time the fight gets
                     // harder: the multiplier on the spawn ZDO scales live hits.
