@@ -5,13 +5,13 @@ using UnityEngine;
 
 namespace AdminPanelCompanion
 {
-    // Wave 9 (G) — Status Effect Forge. Builder roles author status effects server-side (duration, movement,
+    // Status Effect Forge. Builder roles author status effects server-side (duration, movement,
     // regen, stamina, damage bonus, carry weight, damage taken) and apply them to a player.
     // Effects are host-invented (registered under a distinct name hash), persisted, and gated behind the
     // rich-client mod check.
     internal static class Wave9Sef
     {
-        // region: defs + persistence
+        // defs + persistence
         internal sealed class Def
         {
             public string Id = ""; public string Name = ""; public string Tooltip = "";
@@ -39,18 +39,16 @@ namespace AdminPanelCompanion
         private const string Tbl = "w9_sef"; private const int MaxDefs = 40;
         private static readonly List<Def> Defs = new List<Def>();
         private static bool _loaded;
-        // endregion
 
-        // region: host registration
+        // host registration
         internal static void Init()
         {
             CompanionPlugin.RegisterAuditedRpc("AP_SrvSefSet", "builder");
             CompanionPlugin.GrantRole("AP_SrvSefList", "builder");
             CompanionPlugin.RegisterAuditedRpc("AP_SrvSefApply", "builder");
         }
-        // endregion
 
-        // region: handlers
+        // handlers
         // Registers the server receivers and the client apply, and clears cached state on session changes.
         internal static void Register(ZRoutedRpc r)
         {
@@ -159,7 +157,6 @@ namespace AdminPanelCompanion
             try { if (pkg.ReadInt() != 1) return; Def d = Def.Read(pkg); d.Clamp(); ApplyLocal(d); }
             catch (Exception ex) { CompanionPlugin.FeatureLog("Forged effect could not be applied: " + ex.Message); }
         }
-        // endregion
 
         #region Client effect
         // Registers/refreshes the host-invented SE and applies it to the local player (client: no-op on dedi, applies on host/listen).
