@@ -137,7 +137,7 @@ namespace AdminPanelCompanion
             CompanionPlugin.SrvAudit(sender, "SeForgeApply", "'" + (d != null ? d.Name : idName) + "' -> " + uid.ToString());
             // This hash matches the one Register builds from Prefix + Id, so undo can find the
             // same status effect.
-            Wave9Undo.Note(sender, "effect", uid, StringExtensionMethods.GetStableHashCode(Prefix + (d != null ? d.Id : idName)).ToString(CultureInfo.InvariantCulture), "applied forged effect " + (d != null ? d.Name : idName));
+            Wave9Undo.Note(sender, "effect", uid, (Prefix + (d != null ? d.Id : idName)).GetStableHashCode().ToString(CultureInfo.InvariantCulture), "applied forged effect " + (d != null ? d.Name : idName));
         }
 
         // Resolve by stable ID first, then by name (case-insensitive) for chat use.
@@ -175,7 +175,7 @@ namespace AdminPanelCompanion
         internal static SE_Stats Register(Def d)
         {
             ObjectDB ob = ObjectDB.instance; if (ob == null) return null;
-            string cname = Prefix + d.Id; int hash = StringExtensionMethods.GetStableHashCode(cname);
+            string cname = Prefix + d.Id; int hash = cname.GetStableHashCode();
             // Old instances are destroyed before removal so re-registering doesn't leak
             // ScriptableObjects; the removal also drops null entries.
             foreach (StatusEffect old in ob.m_StatusEffects.FindAll(s => s != null && s.NameHash() == hash)) UnityEngine.Object.Destroy(old);
