@@ -183,8 +183,8 @@ namespace AdminPanelCompanion
             SE_Stats se = ScriptableObject.CreateInstance<SE_Stats>();
             se.name = cname; se.m_name = d.Name; se.m_tooltip = d.Tooltip; se.m_ttl = d.Duration;
             // The icon is borrowed from "Rested" when it exists; otherwise the effect has no icon.
-            StatusEffect resting = ob.GetStatusEffect("Rested".GetStableHashCode());
-            if (resting != null) se.m_icon = resting.m_icon;
+            StatusEffect rested = ob.GetStatusEffect("Rested".GetStableHashCode());
+            if (rested != null) se.m_icon = rested.m_icon;
             // Percent values become fractions: Speed 25 gives 0.25, and HpRegen -50 gives a 0.5
             // multiplier. The -90 floor keeps regen multipliers at 0.1 or above.
             se.m_speedModifier = d.Speed / 100f;            // run/walk speed %
