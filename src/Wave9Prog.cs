@@ -7,7 +7,7 @@ using BepInEx;
 
 namespace AdminPanelCompanion
 {
-    // Moderate:progression — per-player record of what equipment tier a player has been
+    // Per-player record of what equipment tier a player has been
     // seen wearing, which boss kills they were present at, and when they first entered
     // each biome, measured against when the account was first seen.
     // Strictly observational: this never grants, teleports, rewrites or damages anything
