@@ -6,14 +6,14 @@ using UnityEngine;
 
 namespace AdminPanelCompanion
 {
-    // Rule zones — separate from Wave 5's owned/shared/public Area Tools. One
+    // Rule zones — separate from Wave5Area's owned/shared/public Area Tools. One
     // zone can stack several rules: PvP, keep inventory on death, no portals,
     // no drops, a speed change, healing, an entry message, no building, and
     // no damage.
     //
-    // The last two reuse the Wave 5 protection engine as external zones
+    // The last two reuse the Wave5Area protection engine as external zones
     // rather than duplicating it — so a rule zone that asks for no-build /
-    // no-damage cannot exceed Wave 5's maximum external radius, and ticking
+    // no-damage cannot exceed Wave5Area's maximum external radius, and ticking
     // the rule is refused when it would.
     //
     // The rest are client-side modifications: every client needing one needs
@@ -160,7 +160,7 @@ namespace AdminPanelCompanion
         /// </summary>
         static string F(float v) { return v.ToString("0.##", CultureInfo.InvariantCulture); }
 
-        // No-build / no-damage ride the Wave 5 engine as external zones.
+        // No-build / no-damage ride the Wave5Area engine as external zones.
         static void SyncProtection(Zone z, bool removed)
         {
             string key = "rz:" + z.Id;
