@@ -171,12 +171,12 @@ namespace AdminPanelCompanion
                     : (z.Rules & RNoBuild) != 0 ? 0
                     : (z.Rules & RNoDamage) != 0 ? 1 : -1;
                 if (removed || !z.On || flags < 0) { Wave5Area.RemoveExternalZone(key); return; }
-                float gx = 0f;
+                float groundY = 0f;
                 // Ground height is only a placement hint; if the lookup fails or ZoneSystem is
                 // absent the centre stays at height 0 and the zone is still registered.
-                try { if (ZoneSystem.instance != null) gx = ZoneSystem.instance.GetGroundHeight(new Vector3(z.Cx, 0f, z.Cz)); }
+                try { if (ZoneSystem.instance != null) groundY = ZoneSystem.instance.GetGroundHeight(new Vector3(z.Cx, 0f, z.Cz)); }
                 catch (Exception) { }
-                Wave5Area.UpsertExternalZone(key, new Vector3(z.Cx, gx, z.Cz), z.Enclosing, flags);
+                Wave5Area.UpsertExternalZone(key, new Vector3(z.Cx, groundY, z.Cz), z.Enclosing, flags);
             }
             catch (Exception ex) { CompanionPlugin.FeatureLog("Rule zone " + z.Name + ": protection sync failed: " + ex.Message); }
         }
