@@ -110,7 +110,7 @@ namespace AdminPanelCompanion
                 zi.Proxy = zdo.m_uid;
                 return;
             }
-            if ((Wave9.KindOf(ph) & 64) == 0) return;                    // not a container
+            if ((Wave9.KindOf(ph) & Wave9.KContainer) == 0) return;   // not a container
             // Player-built chests are not counted. Only generated containers decide whether a zone
             // is looted.
             if (zdo.GetLong(Wave9.KeyCreator, 0L) != 0L) return;        // built by a player
@@ -419,7 +419,7 @@ namespace AdminPanelCompanion
                     // Chests are counted while the doomed list is built. Any chest that parses
                     // with at least one record blocks the whole reset. A blob that does not parse
                     // does not block it.
-                    if ((Wave9.KindOf(ph) & 64) != 0)
+                    if ((Wave9.KindOf(ph) & Wave9.KContainer) != 0)
                     {
                         if (z.GetBool(KeyAddedDefault, false)) opened++;
                         byte[] blob = InvCodec.ReadBlob(z);
@@ -481,7 +481,7 @@ namespace AdminPanelCompanion
             int kind = Wave9.KindOf(hash);
             if ((kind & 900) != 0) return true;
             if (z.GetLong(Wave9.KeyCreator, 0L) != 0L) return true;
-            if ((kind & 32) != 0 && z.GetBool(Wave9.KeyTamed, false)) return true;
+            if ((kind & Wave9.KCharacter) != 0 && z.GetBool(Wave9.KeyTamed, false)) return true;
             return false;
         }
 
