@@ -288,8 +288,7 @@ namespace AdminPanelCompanion
                 Dictionary<string, string> lootedSince = FeatureStore.Table(Tbl);
                 // The cutoff is days back from now in UTC ticks, matching the UTC ticks the scan
                 // stored.
-                DateTime cut = DateTime.UtcNow.AddDays(-days);
-                long cutoff = cut.Ticks;
+                long cutoff = DateTime.UtcNow.AddDays(-days).Ticks;
                 foreach (KeyValuePair<Vector2s, ZoneSystem.LocationInstance> kv in zs.m_locationInstances)
                 {
                     if (!kv.Value.m_placed || kv.Value.m_location == null) continue;
