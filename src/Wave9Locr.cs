@@ -490,7 +490,7 @@ namespace AdminPanelCompanion
         {
             string name = loc.m_prefabName ?? "";
             List<KeyValuePair<int, Vector3>> list;
-            if (OwnCache.TryGetValue(name, out list)) return list;
+            if (ChildrenCache.TryGetValue(name, out list)) return list;
             list = null;
             try
             {
@@ -536,7 +536,7 @@ namespace AdminPanelCompanion
             }
             // A failed read is cached as null too, so a broken prefab is not loaded again on every
             // reset. Its resets keep being refused until restart.
-            OwnCache[name] = list;
+            ChildrenCache[name] = list;
             return list;
         }
 
@@ -546,7 +546,7 @@ namespace AdminPanelCompanion
         private static readonly List<InvCodec.Rec> Scratch = new List<InvCodec.Rec>();
         private static readonly List<ZDO> ZoneScratch = new List<ZDO>();
         private static readonly List<InvCodec.Rec> ResetRecs = new List<InvCodec.Rec>();
-        private static readonly Dictionary<string, List<KeyValuePair<int, Vector3>>> OwnCache =
+        private static readonly Dictionary<string, List<KeyValuePair<int, Vector3>>> ChildrenCache =
             new Dictionary<string, List<KeyValuePair<int, Vector3>>>(StringComparer.Ordinal);
 
         private sealed class ZoneInfo
