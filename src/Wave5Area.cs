@@ -19,7 +19,7 @@ namespace AdminPanelCompanion
         private const int MaxExternal = 64;
         private const string Tbl = "w5_external";
         private const string NoBuildText = "Building is not allowed in this protected area.";
-        private static readonly int DamageHash = StringExtensionMethods.GetStableHashCode("RPC_Damage");
+        private static readonly int DamageHash = "RPC_Damage".GetStableHashCode();
         // Objects other sessions made inside a no-build zone, removed on the next tick.
         private static readonly List<ZDOID> Arrived = new List<ZDOID>();
 
