@@ -15,8 +15,8 @@ namespace AdminPanelCompanion
     // Tables:
     //   w9_locr: zone key -> ticks of the last LOOTED reading
     //
-    // The old pieces are destroyed first, then ZoneSystem.SpawnLocation re-places the location
-    // from the proxy's saved seed.
+    // ZoneSystem.SpawnLocation re-places the location from the proxy's saved seed, then the old
+    // pieces are destroyed.
     internal static class Wave9Locr
     {
         private const string Label = "locations";

@@ -73,11 +73,11 @@ namespace AdminPanelCompanion
             /// Restore kind 3 destroys these through their LiveId, so it only works when A is the
             /// live world.
             /// </summary>
-            public Dictionary<Vector2s, List<Obj>> Added = new Dictionary<Vector2s, List<Obj>>();     // in B, not A
+            public Dictionary<Vector2s, List<Obj>> Added = new Dictionary<Vector2s, List<Obj>>();     // in A, not B
             /// <summary>
             /// Restore kind 1 recreates these from the full snapshot that B saved.
             /// </summary>
-            public Dictionary<Vector2s, List<Obj>> Removed = new Dictionary<Vector2s, List<Obj>>();   // in A, not B
+            public Dictionary<Vector2s, List<Obj>> Removed = new Dictionary<Vector2s, List<Obj>>();   // in B, not A
             /// <summary>
             /// Each pair is (A object, B object) with the same key but different container
             /// contents.
