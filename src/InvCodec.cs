@@ -44,7 +44,7 @@ namespace AdminPanelCompanion
         internal static void WriteBlob(ZDO zdo, byte[] data)
         {
             if (zdo == null) return;
-            // A null list is written as an empty array. ReadBlob treats an empty array as absent
+            // A null blob is written as an empty array. ReadBlob treats an empty array as absent
             // and falls back to the string form.
             zdo.Set(KeyItems, data ?? new byte[0]);
             // That fallback is why the string copy is removed; otherwise an empty byte[] would

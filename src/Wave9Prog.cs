@@ -445,7 +445,7 @@ namespace AdminPanelCompanion
             /// <summary>
             /// UTC ticks taken when the server handled the key set.
             /// </summary>
-            public long KillerUid, Ticks;                   // server-local time of the kill
+            public long KillerUid, Ticks;                   // Ticks: UTC time of the kill
             public Vector3 Pos;
             public readonly List<ZNetPeer> Present = new List<ZNetPeer>();
         }
